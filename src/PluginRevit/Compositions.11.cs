@@ -1,0 +1,6 @@
+namespace PluginRevit
+{
+  partial class Compositions : UserCommand
+  {
+  }
+}

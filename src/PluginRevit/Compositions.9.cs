@@ -1,0 +1,52 @@
+using System;
+using System.IO.Pipes;
+using TorlaLin.Views;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.DB;
+using System.IO;
+
+namespace PluginRevit
+{
+    internal partial class Compositions : UserCommand
+    {
+        private bool HasRFAFamily(dynamic data)
+        {
+
+            // Each level is null-checked before the next is indexed, so a missing key anywhere
+            // returns false instead of throwing.
+            return data != null && data["plugin_data"] != null && data["plugin_data"]["revit"] != null && data["plugin_data"]["revit"]["rfa"] != null;
+
+
+        }
+
+        private bool InsertOneRFA(dynamic rfa, string name)
+        {
+     
+            if (rfa.id != null)
+            {
+                Logger.Info("FAMILY INSERT");
+                var file_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VALRITRA BIM Plugin/families");
+                
+                // For example, a value "k1" resolves to the families folder plus "k1.rfa".
+                string new_path = Path.Combine(file_path, (string)rfa["secret"] + ".rfa");
+                Logger.Info(new_path);
+                try
+                {
+                    // Any exception here is swallowed and the method returns false.
+                    this.InsertFamily(document, name, new_path, rfa["params"]);
+                    return true;
+                }
+                catch
+                {
+                    // do nothing
+                }
+
+                
+            }
+
+            return false;
+        }
+
+
+    }
+}

@@ -1,0 +1,3 @@
+namespace PluginRevit { 
+    public delegate void EventCallBack(Event ev);
+}

@@ -1,0 +1,103 @@
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Analysis;
+using Autodesk.Revit.UI;
+using ApiBridge;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+
+namespace PluginRevit
+{
+    partial class Materials : UserCommand
+    {
+        private FillPatternElement CreatePattern(dynamic pattern, Document doc = null, string patType = null)
+        {
+            FillPatternElement fpe = null;
+
+            if (doc == null)
+            {
+                doc = document;
+            }
+
+            // Without a name and revit_data.type nothing is created and null is returned.
+            if (pattern != null && pattern.nazev != null && pattern.revit_data != null && pattern.revit_data.type != null)
+            {
+                FillPatternHostOrientation orientation = parseFillOrientation(pattern);
+                FillPattern fillPattern = null;
+
+                // A "cut" pattern is always created as Drafting, even when the data says model.
+                if (((dynamic)pattern.revit_data).type == "model" && patType != "cut")
+                {
+                    fillPattern = new FillPattern((string)pattern.nazev, FillPatternTarget.Model, orientation);
+                }
+                else
+                {
+                    fillPattern = new FillPattern((string)pattern.nazev, FillPatternTarget.Drafting, orientation);
+                }
+
+                var list = new List<FillGrid>();
+                string units = (string)pattern.revit_data.units;
+
+                // Missing or empty units fall back to millimetres.
+                if (units == null || units == "")
+                {
+                    units = "mm";
+                }
+
+                Logger.Info("VYTVARENI PATTERNU:");
+                Logger.Info((string)pattern.units);
+
+                foreach (var set in pattern.revit_data.grids)
+                {
+                    FillGrid item = new FillGrid();
+                    item.Origin = new UV(
+                        ApiBridge.ApiBridge.ConvertToInternalUnits((double)set.originX, units), 
+                        ApiBridge.ApiBridge.ConvertToInternalUnits((double)set.originY, units)
+                    );
+
+                    item.Offset = ApiBridge.ApiBridge.ConvertToInternalUnits((double)set.offsetY, units);
+                    // Degrees to radians, e.g. 45 becomes about 0.785.
+                    item.Angle = ((double)set.angle * Math.PI) / 180.0;
+                    item.Shift = ApiBridge.ApiBridge.ConvertToInternalUnits((double)set.offsetX, units);
+
+                    var list2 = new List<double>();
+
+                    if (set.segments != null && set.segments.Count > 0)
+                    {
+                        // A leading negative value is a gap, so a zero-length dash goes first to
+                        // keep the list starting with a dash.
+                        if ((double)set.segments[0] < 0.0)
+                        {
+                            set.segments.AddFirst(0);
+                        }
+
+                        // Segments are dash/gap pairs; an odd count gets a zero-length gap
+                        // appended, e.g. [5,-2,5] becomes [5,-2,5,0].
+                        if (set.segments.Count % 2 == 1)
+                        {
+                            set.segments.Add(0);
+                        }
+
+                        foreach (double num5 in set.segments)
+                        {
+                            // The sign only marked gaps; lengths are stored as absolute values in
+                            // internal units.
+                            list2.Add(ApiBridge.ApiBridge.ConvertToInternalUnits(Math.Abs(num5), units));
+                        }
+                    }
+
+                    item.SetSegments(list2);
+                    list.Add(item);
+                }
+
+                fillPattern.SetFillGrids(list);
+                fpe = FillPatternElement.Create(doc, fillPattern);
+            }
+
+            return fpe;
+        }
+    }
+}

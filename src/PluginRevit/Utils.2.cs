@@ -1,0 +1,20 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+
+
+namespace PluginRevit {
+    class Utils {
+        public const double FEET2MM = 304.79999999999995;
+
+        public static double ConvertMmToFeet(double mm) {
+            return mm / FEET2MM;
+        }
+
+        //vraci desetinou hodnotu v milimetr
+        public static double ConvertFeetToMm(double feet) {
+            return feet * FEET2MM;
+        }
+    }
+}
