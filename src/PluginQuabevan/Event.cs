@@ -13,7 +13,7 @@ namespace PluginQuabevan
         {
             this.type = type;
         }
-        public virtual Object get(String name)
+        public virtual dynamic get(String name)
         {
             if (data == null)
             {

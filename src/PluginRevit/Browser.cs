@@ -16,6 +16,14 @@ namespace PluginRevit {
         private ProcessHost process;
         private int ok = -1;
         private bool running = true;
+        private Semaphore semaphore;
+        private EventStarter starter;
+        private ExternalEvent externalEvent;
+
+        /// <summary>
+        /// The last message read from the pipe; EventStarter answers it on Revit's thread.
+        /// </summary>
+        public string lastPipeMessage;
 
         public static string browserPath;
 
@@ -24,6 +32,12 @@ namespace PluginRevit {
             evHandler = new EventHandler();
             evHandler.on("sendPipeMessage", onSendPipeMessage);
             evHandler.on("error", onError);
+
+            semaphore = new Semaphore(0, 1);
+            starter = new EventStarter(semaphore);
+            starter.setCommandData(commandData);
+            starter.setBrowserReference(this);
+            externalEvent = ExternalEvent.Create(starter);
 
             process = new ProcessHost();
 
@@ -37,7 +51,8 @@ namespace PluginRevit {
             if (!process.Start("BrowserPipeName", browserPath + "\\cefsimple.exe", "--url=\"" + parameters + "\"")) {
                 Logger.Error("process.Start, probably CreatePipe.");
             }
-            BrowserMessageCommunicationLoop();
+            // The loop waits for Revit to run each message, so it must not hold Revit's thread.
+            new Thread(BrowserMessageCommunicationLoop).Start();
             return Result.Succeeded;
         }
 
@@ -62,23 +77,10 @@ namespace PluginRevit {
             running = true;
             while (process.RecieveMessageFromPipe(ref received)) {
                 Logger.Info("Message of " + received.Length + " chars incomming.");
-                var req = new PipeMessage(received);
-                var response = DoAction(req);
-                if (response.id == -1) {
-                    process.SendMessageToPipe("");
-                    continue;
-                }
-                var res = new PipeMessage(null);
-                if (req.messageId != null && req.messageId != "0") {
-                    res.responseId = req.messageId;
-                }
-                dynamic data = res.data;
-                data.messages = response.messages;
-                res.command = "FAILED";
-                if (response.id > 0) {
-                    res.command = "OK";
-                }
-                process.SendMessageToPipe(res.createPipeString("purejson"));
+                lastPipeMessage = received;
+                externalEvent.Raise();
+                semaphore.WaitOne();
+                process.SendMessageToPipe(starter.response);
             }
             Logger.Info("message loop ended");
         }
@@ -92,54 +94,6 @@ namespace PluginRevit {
                 return new PipeMessage(received);
             }
             return new PipeMessage(received);
-        }
-
-        public ActionResponse DoAction(PipeMessage message) {
-            ActionResponse response = new ActionResponse();
-            try {
-                if (message.command != null) {
-                    if (message.command == "insert" || message.command == "replace" || message.command == "apply") {
-                        if (message.subtype != null && message.data != null) {
-                            var doc = commandData.Application.Application.OpenDocumentFile(browserPath + "\\sample" + Main.version + ".rvt");
-                            var cmd = message.command.Substring(0, 1).ToUpper() + message.command.Substring(1);
-                            Controller cnt = null;
-                            switch (message.subtype) {
-                                case "skladby": cnt = new Compositions(this, commandData, evHandler, doc); break;
-                                case "materialy": cnt = new Materials(this, commandData, evHandler, doc); break;
-                            }
-                            if (cnt != null) {
-                                Logger.Info("Starting transactions");
-                                var transaction = new Transaction(cnt.document, "controllerProcess");
-                                transaction.Start();
-                                try {
-                                    var method = cnt.GetType().GetMethod(cmd);
-                                    if (method != null) {
-                                        response = (ActionResponse)method.Invoke(cnt, new object[] { message.data, message.options });
-                                    }
-                                    if (response.id > 0) {
-                                        transaction.Commit();
-                                    } else {
-                                        transaction.RollBack();
-                                    }
-                                } catch (Exception e) {
-                                    transaction.RollBack();
-                                    throw e;
-                                }
-                            }
-                        }
-                    }
-                }
-            } catch (Exception e) {
-                Logger.Error(e.Message);
-            }
-            if (response.id > 0) {
-                Logger.Info("Success!");
-            } else if (response.id == -1) {
-                Logger.Info("NO ERROR, NO SUCCESS!");
-            } else {
-                Logger.Error("Unexpected error happend (ok = false)");
-            }
-            return response;
         }
 
         public void onError(Event ev) {

@@ -9,6 +9,18 @@ namespace PluginRevit
     /// </summary>
     public class CommunicationAutomaton
     {
+        private enum EState
+        {
+            IDDLE,
+            MATERIAL,
+            COMPOSITION,
+            COMMAND_RESULT,
+            EXISTS,
+            OBJECT,
+            END,
+            FAIL
+        }
+
         private EState mState;
         private PipeMessage mParsedMessage;
         private bool mEpsilonTransiotion;

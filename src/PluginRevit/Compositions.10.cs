@@ -3,7 +3,6 @@ using Autodesk.Revit.UI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Autodesk.Revit.DB;
-using Revit_Plugin;
 using System.Net.Sockets;
 using static System.Net.Mime.MediaTypeNames;
 

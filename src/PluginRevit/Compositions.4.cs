@@ -31,5 +31,30 @@ namespace PluginRevit
                 }
             }
         }
+
+        private void fillEnviromentalImpactIndicatorsParameters(Autodesk.Revit.DB.Element el, dynamic data)
+        {
+            if (data.envi != null)
+            {
+                // Any failure ends the whole fill, leaving later indicators unwritten.
+                try
+                {
+                    var indicators = new PluginRevit.src.IFCParameters();
+                    indicators.LoadFromData(data);
+                    // Each indicator goes to the project parameter named as its property.
+                    foreach (var property in indicators.GetType().GetProperties())
+                    {
+                        object value = property.GetValue(indicators);
+                        if (value is string text)
+                            this.SetProjectParameter<String>(el, property.Name, text);
+                        else if (value != null)
+                            this.SetProjectParameter<double>(el, property.Name, (double)value);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
     }
 }

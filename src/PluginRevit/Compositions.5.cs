@@ -3,12 +3,10 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using TorlaLin;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.IO.Pipes;
 using System.Linq.Expressions;
-using static PluginRevit.CrossSelectionData;
 using static System.Runtime.CompilerServices.RuntimeHelpers;
 
 namespace PluginRevit

@@ -8,8 +8,6 @@ namespace PluginRevit
 {
 	partial class Compositions : UserCommand
 	{
-		private Materials materialManager;
-
 		private static bool ExtractVariableLayerIndex(dynamic data, ref int index)
 		{
 			index = 0;

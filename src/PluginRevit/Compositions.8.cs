@@ -11,10 +11,8 @@ using Newtonsoft.Json.Linq;
 
 namespace PluginRevit
 {
-    class Compositions : UserCommand
+    partial class Compositions : UserCommand
     {
-        private Materials materialManager;
-
 
         #region import/export
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO.Pipes;
-using TorlaLin.Views;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using System.IO;

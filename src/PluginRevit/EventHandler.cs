@@ -3,8 +3,6 @@ using System.Dynamic;
 
 namespace PluginRevit
 {
-    delegate void EventCallBack(Event ev);
-
     /// <summary>
     /// Keeps callbacks per event type, keyed by an id that only grows, so ids are never reused
     /// within one instance.

@@ -1,6 +1,5 @@
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.Attributes;
 

@@ -1,7 +1,6 @@
 using System;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI.Selection;
 using Autodesk.Revit.DB.Visual;
 using System.Linq;

@@ -1,8 +1,6 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Analysis;
 using Autodesk.Revit.UI;
-using ApiBridge;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -54,14 +52,14 @@ namespace PluginRevit
                 {
                     FillGrid item = new FillGrid();
                     item.Origin = new UV(
-                        ApiBridge.ApiBridge.ConvertToInternalUnits((double)set.originX, units), 
-                        ApiBridge.ApiBridge.ConvertToInternalUnits((double)set.originY, units)
+                        ApiBridge.ConvertToInternalUnits((double)set.originX, units), 
+                        ApiBridge.ConvertToInternalUnits((double)set.originY, units)
                     );
 
-                    item.Offset = ApiBridge.ApiBridge.ConvertToInternalUnits((double)set.offsetY, units);
+                    item.Offset = ApiBridge.ConvertToInternalUnits((double)set.offsetY, units);
                     // Degrees to radians, e.g. 45 becomes about 0.785.
                     item.Angle = ((double)set.angle * Math.PI) / 180.0;
-                    item.Shift = ApiBridge.ApiBridge.ConvertToInternalUnits((double)set.offsetX, units);
+                    item.Shift = ApiBridge.ConvertToInternalUnits((double)set.offsetX, units);
 
                     var list2 = new List<double>();
 
@@ -85,7 +83,7 @@ namespace PluginRevit
                         {
                             // The sign only marked gaps; lengths are stored as absolute values in
                             // internal units.
-                            list2.Add(ApiBridge.ApiBridge.ConvertToInternalUnits(Math.Abs(num5), units));
+                            list2.Add(ApiBridge.ConvertToInternalUnits(Math.Abs(num5), units));
                         }
                     }
 
@@ -98,6 +96,20 @@ namespace PluginRevit
             }
 
             return fpe;
+        }
+
+        /// <summary>
+        /// revit_data.orientation names a FillPatternHostOrientation; a missing or unknown one
+        /// keeps the pattern as in the host.
+        /// </summary>
+        private FillPatternHostOrientation parseFillOrientation(dynamic pattern)
+        {
+            string name = (string)pattern.revit_data.orientation;
+            if (name != null && Enum.TryParse(name, out FillPatternHostOrientation orientation))
+            {
+                return orientation;
+            }
+            return FillPatternHostOrientation.AsInHost;
         }
     }
 }

@@ -74,7 +74,7 @@ internal partial class Materials : UserCommand
         {
             try
             {
-                FillCommonParameters(this, material, data);
+                FillCommonParameters(material, data);
                 allList.Add(material.Id, material);
             }
             catch (Exception ex)
@@ -103,5 +103,95 @@ internal partial class Materials : UserCommand
             Logger.Info("materialclear-failed");
             Logger.Error(ex.Message);
         }
+    }
+
+    /// <summary>
+    /// Fills a material from a catalogue item: VALRITRA_ID, description, colour and appearance,
+    /// surface and cut patterns with their colours and the thermal conductivity. Each part is
+    /// written only where the data has it.
+    /// </summary>
+    public void FillCommonParameters(Autodesk.Revit.DB.Material material, dynamic data)
+    {
+        SetProjectParameter<int>(material, "VALRITRA_ID", (int)data.id);
+
+        if (data["popis"] != null && data["popis"] != "")
+        {
+            SetBuiltInParameter<string>(material, BuiltInParameter.ALL_MODEL_DESCRIPTION, (string)data["popis"]);
+        }
+
+        dynamic pluginData = data["plugin_data"];
+        if (pluginData != null)
+        {
+            if (pluginData["Color"] != null)
+            {
+                material.Color = HexToColor((string)pluginData["Color"]);
+                AppearanceAssetElement aae = document.GetElement(material.AppearanceAssetId) as AppearanceAssetElement;
+                if (aae == null)
+                {
+                    // A material without an appearance gets its own copy of the document's first one.
+                    var template = new FilteredElementCollector(document).OfClass(typeof(AppearanceAssetElement)).FirstElement() as AppearanceAssetElement;
+                    if (template != null)
+                    {
+                        aae = template.Duplicate(GetUniqueAppearanceAssetName(material.Name));
+                        material.AppearanceAssetId = aae.Id;
+                    }
+                }
+                SetAppearanceAssetValues(aae, material);
+            }
+
+            FillPatternElement surfacePattern = GetOrCreatePattern(pluginData["SurfacePattern"], null);
+            if (surfacePattern != null)
+            {
+                material.SurfaceForegroundPatternId = surfacePattern.Id;
+            }
+            if (pluginData["SurfacePatternColor"] != null)
+            {
+                material.SurfaceForegroundPatternColor = HexToColor((string)pluginData["SurfacePatternColor"]);
+            }
+
+            FillPatternElement cutPattern = GetOrCreatePattern(pluginData["CutPattern"], "cut");
+            if (cutPattern != null)
+            {
+                material.CutForegroundPatternId = cutPattern.Id;
+            }
+            if (pluginData["CutPatternColor"] != null)
+            {
+                material.CutForegroundPatternColor = HexToColor((string)pluginData["CutPatternColor"]);
+            }
+        }
+
+        if (data["lambdad"] != null)
+        {
+            PropertySetElement thermal = CreateUniqueNameThermalPropertySetElement(material.Name, ThermalMaterialType.Solid);
+            if (thermal != null)
+            {
+                ThermalAsset asset = thermal.GetThermalAsset();
+                asset.ThermalConductivity = ApiBridge.ConvertToInternalUnits((double)data["lambdad"], "W/(m.K)");
+                thermal.SetThermalAsset(asset);
+                material.SetMaterialAspectByPropertySet(MaterialAspect.Thermal, thermal.Id);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A pattern of the same name is reused; a cut pattern is always a drafting one.
+    /// </summary>
+    private FillPatternElement GetOrCreatePattern(dynamic pattern, string patType)
+    {
+        if (pattern == null || pattern["nazev"] == null)
+        {
+            return null;
+        }
+        string type = patType ?? (string)pattern["revit_data"]?["type"];
+        return GetPattern((string)pattern["nazev"], type) ?? CreatePattern(pattern, document, patType);
+    }
+
+    /// <summary>
+    /// Takes HTML colours such as "#FF0000".
+    /// </summary>
+    private static Autodesk.Revit.DB.Color HexToColor(string hex)
+    {
+        System.Drawing.Color color = System.Drawing.ColorTranslator.FromHtml(hex);
+        return new Autodesk.Revit.DB.Color(color.R, color.G, color.B);
     }
 }

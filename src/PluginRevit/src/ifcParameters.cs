@@ -96,7 +96,7 @@ namespace PluginRevit.src
         {
             // RemoveEmptyEntries drops the empty segment before the leading slash, so
             // "/envi/3/ifc_data" walks envi, 3, ifc_data.
-            var parsed = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+            var parsed = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             foreach ( var key in parsed)
             {
                 // Each segment, numeric ones included, is used as a string key.
