@@ -73,6 +73,14 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() => Close(false);
 
+        /// <summary>Host side: what Revit does when a command returns and leaves its transaction open.</summary>
+        public bool RollBackOpenTransaction()
+        {
+            if (openTransaction == null) return false;
+            openTransaction.RollBack();
+            return true;
+        }
+
         public bool LoadFamily(string filename, out Family family) => LoadFamily(filename, null, out family);
 
         /// <summary>Reads the ".rfa" stand-in: { "name": "...", "symbols": [ { "name": "...", "params": [ { "id", "name", "storage", "shared", "guid", "value" } ] } ] }.</summary>
