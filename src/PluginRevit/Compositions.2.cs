@@ -162,6 +162,7 @@ namespace PluginRevit
                     Logger.Warning($"Membrane layer {i} ({widthData[i]} mm) is too thick, " +
                         "changing function to substrate.");
                     functionData[i] = MaterialFunctionAssignment.Substrate;
+                    isVariable = false;
                 }
 
                 // Finish layers of 0.8 mm or more keep their exact thickness. Every other layer is

@@ -31,9 +31,8 @@ namespace PluginRevit
                 Logger.Info(new_path);
                 try
                 {
-                    // Any exception here is swallowed and the method returns false.
-                    this.InsertFamily(document, name, new_path, rfa["params"]);
-                    return true;
+                    // A failed insert, or any exception here, returns false.
+                    return this.InsertFamily(document, name, new_path, rfa["params"]);
                 }
                 catch
                 {

@@ -73,11 +73,11 @@ namespace PluginRevit
                 if (type == "pipetext" || type == "pipejson")
                 {
                     // copy data to message structure
-                    id = message.Substring(9, 8);
-                    subtype = parseType(message.Substring(18, 8));
-                    command = parseCommand(message.Substring(27, 8));
-                    messageId = message.Substring(36, 8);
-                    responseId = message.Substring(45, 8);
+                    id = message.Substring(9, 8).Trim();
+                    subtype = parseType(message.Substring(18, 8).Trim());
+                    command = parseCommand(message.Substring(27, 8).Trim());
+                    messageId = message.Substring(36, 8).Trim();
+                    responseId = message.Substring(45, 8).Trim();
                     // The raw payload is kept first so that, for pipejson, it can be parsed and
                     // then replaced by its inner data field.
                     data = message.Substring(54);

@@ -249,7 +249,7 @@ namespace PluginRevit
                 dynamic dataValue = paramData["value"];
                 dynamic dataUnit = paramData["unit"];
 
-                Logger.Info(paramData["label"]);
+                Logger.Info((string)paramData["label"]);
                 // Calculate internal number 
 
                 switch (parameter.StorageType)
