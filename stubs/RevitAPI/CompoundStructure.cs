@@ -70,8 +70,6 @@ namespace Autodesk.Revit.DB
             if (participates) wrapping.Add(layerIdx); else wrapping.Remove(layerIdx);
         }
 
-        public double GetWidth() => layers.Sum(l => l.Width);
-
         public bool IsValid(Document doc, out IDictionary<int, CompoundStructureError> errMap, out IDictionary<int, int> twoLayerErrorsMap)
         {
             errMap = new Dictionary<int, CompoundStructureError>();
@@ -286,7 +284,6 @@ namespace Autodesk.Revit.DB.Visual
             element = null;
         }
 
-        public void Cancel() => element = null;
         public void Dispose() { }
     }
 }

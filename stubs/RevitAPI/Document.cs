@@ -33,7 +33,6 @@ namespace Autodesk.Revit.DB
         internal Application application;
 
         public string PathName { get; private set; } = "";
-        public string Title => Path.GetFileNameWithoutExtension(PathName);
         public bool IsModifiable => openTransaction != null;
         public DefinitionBindingMap ParameterBindings => new DefinitionBindingMap(this);
 
@@ -204,8 +203,6 @@ namespace Autodesk.Revit.DB
         }
 
         public bool HasStarted() => status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
-        public TransactionStatus GetStatus() => status;
 
         public void Dispose()
         {

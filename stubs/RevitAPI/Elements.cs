@@ -6,18 +6,16 @@ using Newtonsoft.Json.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+    public class ElementId : IEquatable<ElementId>
     {
         public static ElementId InvalidElementId => new ElementId(-1L);
         public ElementId(int id) : this((long)id) { }
         public ElementId(long id) { Value = id; }
-        public ElementId(BuiltInParameter parameterId) : this((long)parameterId) { }
         public long Value { get; }
         public int IntegerValue => (int)Value;
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
         public override bool Equals(object obj) => Equals(obj as ElementId);
         public override int GetHashCode() => Value.GetHashCode();
-        public int CompareTo(ElementId other) => Value.CompareTo(other.Value);
         public override string ToString() => Value.ToString();
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
@@ -36,14 +34,13 @@ namespace Autodesk.Revit.DB
         internal static Color FromJson(JToken t) => t == null || t.Type == JTokenType.Null ? null : new Color((byte)t[0], (byte)t[1], (byte)t[2]);
     }
 
-    public class Element : IDisposable
+    public class Element
     {
         internal Document doc;
         internal JObject data;
 
         public Document Document => doc;
         public ElementId Id => new ElementId((long)data["id"]);
-        public bool IsValidObject => doc.elements.ContainsKey(Id.Value);
 
         /// <summary>Names are unique among the elements of one class; a taken name throws.</summary>
         public virtual string Name
@@ -133,8 +130,6 @@ namespace Autodesk.Revit.DB
         }
 
         internal ElementId ReadId(string key) => new ElementId((long?)data[key] ?? -1L);
-
-        public void Dispose() { }
     }
 
     public class ElementType : Element
@@ -234,7 +229,6 @@ namespace Autodesk.Revit.DB
         public Color CutForegroundPatternColor { get => Color.FromJson(data["cutPatternColor"]); set => Write("cutPatternColor", value.ToJson()); }
         public ElementId AppearanceAssetId { get => ReadId("appearance"); set => Write("appearance", value.Value); }
         public ElementId ThermalAssetId => ReadId("thermal");
-        public ElementId StructuralAssetId => ReadId("structural");
 
         public void SetMaterialAspectByPropertySet(MaterialAspect aspect, ElementId propertySetId)
         {

@@ -30,7 +30,6 @@ namespace Autodesk.Revit.DB
     {
         internal InternalDefinition(string name, ElementId id) { Name = name; Id = id; }
         public ElementId Id { get; }
-        public BuiltInParameter BuiltInParameter => Enum.IsDefined(typeof(BuiltInParameter), (int)Id.Value) ? (BuiltInParameter)Id.Value : BuiltInParameter.INVALID;
     }
 
     public class Parameter
@@ -61,7 +60,6 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; }
         public bool IsShared { get; }
         public Guid GUID { get; }
-        public bool IsReadOnly => false;
         public bool UserModifiable => true;
         public bool HasValue => Value != null && Value.Type != JTokenType.Null;
 
@@ -92,8 +90,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Parameter> items = new List<Parameter>();
         public bool Insert(Parameter item) { items.Add(item); return true; }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
@@ -103,10 +99,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<string, Parameter> items = new Dictionary<string, Parameter>();
         public Parameter this[string key] => items.TryGetValue(key, out var p) ? p : throw new Exceptions.ArgumentException("The parameter \"" + key + "\" is not in the map.");
         public void Insert(string key, Parameter item) => items[key] = item;
-        public bool Contains(string key) => items.ContainsKey(key);
         public void Clear() => items.Clear();
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public IEnumerator GetEnumerator() => items.Values.GetEnumerator();
     }
 
@@ -115,7 +108,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document document;
         internal DefinitionBindingMap(Document document) { this.document = document; }
-        public int Size => document.elements.Values.OfType<ParameterElement>().Count();
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(document.elements.Values.OfType<ParameterElement>().Select(p => p.GetDefinition()).ToList());
     }
 
@@ -166,12 +158,8 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.Passes);
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => !(e is ElementType));
-        public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
         public FilteredElementIterator GetElementIterator() => new FilteredElementIterator(this.ToList());
         public Element FirstElement() => this.FirstOrDefault();
-        public ICollection<Element> ToElements() => this.ToList();
-        public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
-        public int GetElementCount() => this.Count();
 
         public IEnumerator<Element> GetEnumerator() => document.elements.Values.ToList().Where(e => filters.All(f => f(e))).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
