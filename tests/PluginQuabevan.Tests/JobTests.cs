@@ -28,11 +28,10 @@ public class JobTests
     [Fact]
     public void PickedCompositionBecomesFloorLayers()
     {
-        var response = new ZenverixFloorLayerResponse();
+        Browser browser = Receive("skladby", "insert", Floor, new ZenverixFloorLayerResponse());
 
-        int result = new Compositions(null, null).Insert(JObject.Parse(Floor), response);
-
-        Assert.Equal(1, result);
+        Assert.Equal(1, ReplyState(browser));
+        var response = browser.response;
         Assert.Equal("Floor A", response.structName);
         Assert.Equal(2, response.structLays.Length);
         ZenverixFloorLayer screed = response.structLays[0], insulation = response.structLays[1];
@@ -44,33 +43,25 @@ public class JobTests
             (insulation.m_layName, insulation.m_layWidthM, insulation.m_layLambda, insulation.m_layFiling, insulation.m_layColorRGB));
     }
 
-    [Fact]
-    public void PickedMaterialBecomesLabelValuePairs()
+    // A picked material, or a picked composition asked for its bubble, gives its parameters.
+    [Theory]
+    [InlineData("materialy")]
+    [InlineData("skladby")]
+    public void PickedItemBecomesLabelValuePairs(string subtype)
     {
-        var response = new ZenverixBubblePairResponse();
+        Browser browser = Receive(subtype, "insert", Material, new ZenverixBubblePairResponse());
 
-        int result = new Materials(null, null).Insert(JObject.Parse(Material), response);
-
-        Assert.Equal(2, result);
-        Assert.Collection(response.bubblePairs,
+        Assert.Equal(1, ReplyState(browser));
+        Assert.Collection(browser.response.bubblePairs,
             p => Assert.Equal(("Thickness", "Ø 20 mm"), (p.m_name, p.m_value)),
             p => Assert.Equal(("Density", "1800 kg/m3"), (p.m_name, p.m_value)));
     }
 
     [Fact]
-    public void PipeMessageIsRoutedToItsControllerAndSetsTheReplyState()
+    public void CommandWithoutItsOwnMethodFailsAndAnUnclaimedOneGetsTheEmptyReply()
     {
-        Browser floor = Receive("skladby", "insert", Floor, new ZenverixFloorLayerResponse());
-        Assert.Equal(1, ReplyState(floor));
-        Assert.Equal("Floor A", floor.response.structName);
-
-        Browser material = Receive("materialy", "insert", Material, new ZenverixBubblePairResponse());
-        Assert.Equal(1, ReplyState(material));
-        Assert.Equal(2, material.response.bubblePairs.Length);
-
         // Neither controller has its own Apply/Replace: the base returns 0, so FAILED.
         Assert.Equal(0, ReplyState(Receive("skladby", "apply", Floor, new ZenverixFloorLayerResponse())));
-        Assert.Equal(0, ReplyState(Receive("materialy", "replace", Material, new ZenverixBubblePairResponse())));
         // A command no handler claims keeps -1: the empty reply.
         Assert.Equal(-1, ReplyState(Receive("skladby", "close", Floor, new ZenverixFloorLayerResponse())));
     }

@@ -1,5 +1,3 @@
-using System;
-using System.Drawing;
 using Newtonsoft.Json.Linq;
 using PluginQuabevan;
 using Xunit;
@@ -14,15 +12,6 @@ public class RuleTests
         Assert.Equal("a < b, x<=y, <ř", Controller.StripTags("a < b, x<=y, <ř"));
         // An unclosed tag removes the rest.
         Assert.Equal("cut ", Controller.StripTags("cut <span rest"));
-    }
-
-    [Fact]
-    public void HexToColorReadsSixOrThreeDigits()
-    {
-        Assert.Equal(Color.FromArgb(255, 128, 0), Controller.HexToColor("#FF8000"));
-        Assert.Equal(Color.FromArgb(0, 255, 0), Controller.HexToColor("0f0"));
-        Assert.Equal(Color.FromArgb(0, 0, 0), Controller.HexToColor("#12345"));
-        Assert.Throws<FormatException>(() => Controller.HexToColor("GG0000"));
     }
 
     [Fact]

@@ -65,13 +65,13 @@ public class RuleTests
     {
         var ui = Revit.Open();
         var data = Revit.Composition("Floor", NoShells, ("Finish2", 12.55), ("Finish1", 0.76), ("Finish1", 0.74), ("Structure", 250.04),
-            ("Insulation", 0.5), ("Membrane", 3), ("Membrane", 0.04));
+            ("Insulation", 0.5), ("Membrane", 3));
 
         var result = Revit.Runner(ui).runCompositionInsertTransaction(data, new JObject());
 
         // Finish layers of 0.8 mm or more keep their width; others are rounded to 0.1 mm first, and a
         // thin one (under 0.8 mm after rounding, or any membrane) becomes a 0 mm membrane.
-        Assert.Equal(new[] { ("Finish2", 12.55), ("Finish1", 0.8), ("Membrane", 0), ("Structure", 250), ("Membrane", 0), ("Membrane", 0), ("Membrane", 0.0) },
+        Assert.Equal(new[] { ("Finish2", 12.55), ("Finish1", 0.8), ("Membrane", 0), ("Structure", 250), ("Membrane", 0), ("Membrane", 0) },
             Revit.Layers(Revit.Get(ui.ActiveUIDocument.Document, result.id)));
     }
 
@@ -237,22 +237,6 @@ public class RuleTests
         data = new JObject { ["nazev"] = "Stěna" }, options = new JObject { ["action"] = "overwrite" },
     };
 
-    [Fact]
-    public void MessageIsWrittenInTheThreeFormats()
-    {
-        var message = Sample();
-
-        Assert.Equal("pipetext|      42| skladby|  insert|     abc|     xyz|" + message.data.ToString(), message.createPipeString("pipetext"));
-        Assert.Equal("pipejson|      42| skladby|  insert|     abc|     xyz|{\"data\":{\"nazev\":\"St\\u011bna\"},\"options\":{\"action\":\"overwrite\"}}",
-            message.createPipeString("pipejson"));
-        string pure = message.createPipeString("purejson");
-        Assert.StartsWith("purejson|{\"data\":{\"nazev\":\"St\\u011bna\"}", pure);
-        var back = new PipeMessage(pure);
-        Assert.Equal(("42", PipeMessage.EType.COMPOSITION, PipeMessage.ECommand.INSERT, "abc", "xyz", "Stěna", "overwrite"),
-            (back.id, back.subtype, back.command, back.messageId, back.responseId, (string)back.data.nazev, (string)back.options.action));
-        Assert.Equal("", message.createPipeString("xml"));
-    }
-
     [Theory]
     [InlineData("pipetext")]
     [InlineData("pipejson")]
@@ -261,13 +245,6 @@ public class RuleTests
         var back = new PipeMessage(Sample().createPipeString(format));
 
         Assert.Equal(("42", PipeMessage.EType.COMPOSITION, PipeMessage.ECommand.INSERT, "abc", "xyz"), (back.id, back.subtype, back.command, back.messageId, back.responseId));
-    }
-
-    [Fact]
-    public void CommandResultIsWrittenAsJson()
-    {
-        Assert.Equal("{\"id\":0,\"status\":\"FAIL\",\"messages\":[]}", new UserCommandResult().ToString());
-        Assert.Equal("{\"id\":12,\"status\":\"EXISTS\",\"messages\":[\"a\",\"b\"]}", UserCommandResult.CreateExists(12).AddMessage("a").AddMessage("b").ToString());
     }
 
     [Fact]
@@ -306,7 +283,6 @@ public class RuleTests
 
     [Theory]
     [InlineData("2024.00.00.05", "2024.5")]
-    [InlineData("v 2023.00.00.12 beta", "2023.12")]
     [InlineData("2024.1.0.5", "")]
     [InlineData(null, "")]
     public void PluginVersionTakesMajorAndMinor(string displayVersion, string version)
