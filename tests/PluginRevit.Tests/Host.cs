@@ -7,6 +7,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using PluginRevit;
+using PluginRevit.test.utils;
 using Xunit;
 
 // Static state (Main.buttons, the ExternalEvent queue, the log file) is shared: no parallel runs.
@@ -36,18 +37,11 @@ public class PluginCollection : ICollectionFixture<PluginEnv> { }
 
 static class Revit
 {
-    /// <summary>A test data file that the add-in embeds.</summary>
-    public static string Data(string name)
-    {
-        using (var stream = typeof(Main).Assembly.GetManifestResourceStream("PluginRevit.test.data." + name))
-            return new StreamReader(stream).ReadToEnd();
-    }
-
     /// <summary>A new application with a fresh copy of the add-in's test document open and active.</summary>
     public static UIApplication Open()
     {
         string path = Path.Combine(PluginEnv.Root, Guid.NewGuid().ToString("N") + ".rvt");
-        File.WriteAllText(path, Data("TestDocument-Revit2024.rvt"));
+        EmbeddedResourceLoader.ExtractFile("TestDocument-Revit2024.rvt", path);
         var ui = new UIApplication(new Application());
         ui.OpenAndActivateDocument(path);
         return ui;

@@ -8,6 +8,7 @@ using Autodesk.Revit.DB.Visual;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using PluginRevit;
+using PluginRevit.test.utils;
 using Xunit;
 using static PluginRevit.UserCommandResult.ECommandResult;
 
@@ -23,7 +24,7 @@ public class JobTests
         var ui = Revit.Open();
         var doc = ui.ActiveUIDocument.Document;
 
-        var result = Revit.Runner(ui).runMaterialInsertTransaction(JObject.Parse(Revit.Data("material-heluz-m5.json")), new JObject());
+        var result = Revit.Runner(ui).runMaterialInsertTransaction(JObject.Parse(EmbeddedResourceLoader.LoadFile("material-heluz-m5.json")), new JObject());
 
         Assert.Equal(SUCCESS, result.status);
         var m = (Material)Revit.Get(doc, result.id);
@@ -53,8 +54,8 @@ public class JobTests
     {
         var ui = Revit.Open();
         var doc = ui.ActiveUIDocument.Document;
-        JObject data = new PipeMessage(Revit.Data("wall-apply-1.txt")).data;
-        data["envi"] = JObject.Parse(Revit.Data("roof-data-1.json"))["envi"];
+        JObject data = new PipeMessage(EmbeddedResourceLoader.LoadFile("wall-apply-1.txt")).data;
+        data["envi"] = JObject.Parse(EmbeddedResourceLoader.LoadFile("roof-data-1.json"))["envi"];
 
         var result = Revit.Runner(ui).runCompositionInsertTransaction(data, new JObject());
 
@@ -76,7 +77,7 @@ public class JobTests
     {
         var ui = Revit.Open();
         var doc = ui.ActiveUIDocument.Document;
-        var message = new PipeMessage(Revit.Data("wall-apply-1.txt"));
+        var message = new PipeMessage(EmbeddedResourceLoader.LoadFile("wall-apply-1.txt"));
         var runner = Revit.Runner(ui);
 
         UserCommandResult none = runner.runCompositionApplyTransaction(message.data, message.options);
@@ -99,7 +100,7 @@ public class JobTests
         var semaphore = new Semaphore(0, 1);
         var starter = new EventStarter(semaphore);
         starter.setCommandData(new ExternalCommandData(ui));
-        starter.setBrowserReference(new Browser { lastPipeMessage = Revit.Data("floor-inset-overwrite.txt") });
+        starter.setBrowserReference(new Browser { lastPipeMessage = EmbeddedResourceLoader.LoadFile("floor-inset-overwrite.txt") });
 
         starter.Execute(ui);
 

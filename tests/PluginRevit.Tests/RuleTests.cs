@@ -8,6 +8,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using PluginRevit;
+using PluginRevit.test.utils;
 using PluginRevit.src;
 using Xunit;
 using static PluginRevit.UserCommandResult.ECommandResult;
@@ -293,7 +294,7 @@ public class RuleTests
     [Fact]
     public void EnvironmentalIndicatorsAreReadFromTheirPositions()
     {
-        var data = JObject.Parse(Revit.Data("roof-data-1.json"));
+        var data = JObject.Parse(EmbeddedResourceLoader.LoadFile("roof-data-1.json"));
         var indicators = new IFCParameters();
 
         indicators.LoadFromData(data);
@@ -317,7 +318,7 @@ public class RuleTests
         var ui = Revit.Open();
         var doc = ui.ActiveUIDocument.Document;
         var runner = Revit.Runner(ui);
-        var heluz = (Material)Revit.Get(doc, runner.runMaterialInsertTransaction(JObject.Parse(Revit.Data("material-heluz-m5.json")), new JObject()).id);
+        var heluz = (Material)Revit.Get(doc, runner.runMaterialInsertTransaction(JObject.Parse(EmbeddedResourceLoader.LoadFile("material-heluz-m5.json")), new JObject()).id);
         var bare = JObject.Parse(@"{id: 8, nazev: 'Holá', plugin_data: {SurfacePattern: {nazev: 'Zdivo - povrch', revit_data: {type: 'model'}},
             CutPattern: {nazev: 'Řez', revit_data: {type: 'model', grids: [{originX: 0, originY: 0, offsetX: 0, offsetY: 1, angle: 0, segments: [5, -2, 5]}]}}}}");
 
