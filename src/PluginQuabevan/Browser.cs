@@ -186,8 +186,8 @@ namespace PluginQuabevan
                                 }
                                 catch (Exception ex)
                                 {
-                                    // Rethrown exceptions land in the outer catch, which only
-                                    // logs, so ok keeps its last value.
+                                    // Rethrown exceptions land in the outer catch, which logs
+                                    // them and reports FAILED.
                                     throw ex;
                                 }
                             }
@@ -216,6 +216,7 @@ namespace PluginQuabevan
             catch (Exception ex)
             {
                 Logger.Error(ex.Message);
+                ok = 0;
             }
         }
 

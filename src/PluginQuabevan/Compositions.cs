@@ -71,7 +71,7 @@ namespace PluginQuabevan
                                 // FromHtml takes forms like "#FF0000"; a malformed string throws
                                 // and aborts the whole conversion through the catch below.
                                 Color clrRGB = ColorTranslator.FromHtml((string)itm.data["plugin_data"]["CutPatternColor"]);
-                                response.structLays[x].m_layColorRGB = clrRGB.ToArgb();
+                                response.structLays[x].m_layColorRGB = clrRGB.ToArgb() & 0xFFFFFF;
                             }
                         }
                     }

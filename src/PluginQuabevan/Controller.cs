@@ -18,6 +18,8 @@ namespace PluginQuabevan
 
         public Controller(Browser browser, EventHandler evHandler)
         {
+            this.browser = browser;
+            this.evHandler = evHandler;
         }
 
         public virtual int Insert(dynamic data, ResponseData response, dynamic options = null)

@@ -82,8 +82,11 @@ namespace PluginQuabevan
                 else if (DEBUG_MODE == true)
                 {
                     // Each later access re-checks the process, so a closed console is relaunched
-                    // on the next message.
-                    instance.start();
+                    // on the next message, by one thread at a time.
+                    lock (syncThread)
+                    {
+                        instance.start();
+                    }
                 }
                 return instance;
             }

@@ -1,4 +1,3 @@
-using System.Drawing;
 using System.Reflection;
 using Ck2dMgd;
 using Newtonsoft.Json.Linq;
@@ -35,7 +34,8 @@ public class JobTests
         Assert.Equal("Floor A", response.structName);
         Assert.Equal(2, response.structLays.Length);
         ZenverixFloorLayer screed = response.structLays[0], insulation = response.structLays[1];
-        Assert.Equal(("Screed", 0.05, 1.2, "BETON", Color.Red.ToArgb()),
+        // The colour is plain red-green-blue, without alpha.
+        Assert.Equal(("Screed", 0.05, 1.2, "BETON", 0xFF0000),
             (screed.m_layName, screed.m_layWidthM, screed.m_layLambda, screed.m_layFiling, screed.m_layColorRGB));
         Assert.Equal(ZenverixFloorLayer.LayType.kSideTek, screed.m_layType);
         // No lambdad, a CutPattern without revit_data.type, no CutPatternColor.
@@ -58,10 +58,12 @@ public class JobTests
     }
 
     [Fact]
-    public void CommandWithoutItsOwnMethodFailsAndAnUnclaimedOneGetsTheEmptyReply()
+    public void CommandWithoutItsOwnMethodOrThatThrowsFailsAndAnUnclaimedOneGetsTheEmptyReply()
     {
         // Neither controller has its own Apply/Replace: the base returns 0, so FAILED.
         Assert.Equal(0, ReplyState(Receive("skladby", "apply", Floor, new ZenverixFloorLayerResponse())));
+        // A composition without bim_materials throws in Insert: FAILED as well.
+        Assert.Equal(0, ReplyState(Receive("skladby", "insert", "{ 'nazev': 'Floor A' }", new ZenverixFloorLayerResponse())));
         // A command no handler claims keeps -1: the empty reply.
         Assert.Equal(-1, ReplyState(Receive("skladby", "close", Floor, new ZenverixFloorLayerResponse())));
     }
