@@ -4,8 +4,8 @@ using Newtonsoft.Json.Linq;
 namespace PluginRevit
 {
     /// <summary>
-    /// A state machine turning one pipe request into one reply string. Only the state field carries
-    /// over to the next request.
+    /// A state machine turning one pipe request into one reply string. Each reply puts it back to
+    /// IDDLE, so the next request starts afresh.
     /// </summary>
     public class CommunicationAutomaton
     {
@@ -176,7 +176,7 @@ namespace PluginRevit
 
         /// <summary>
         /// Builds a fresh message instead of an answer object. Only the command, subtype and the
-        /// name taken from data.nazev are set. The automaton then stays in EXISTS.
+        /// name taken from data.nazev are set.
         /// </summary>
         private void onExists() 
         {
@@ -187,6 +187,7 @@ namespace PluginRevit
             message.data.name = mParsedMessage.data.nazev;
 
             setOutput(message.createPipeString("purejson"));
+            mState = EState.IDDLE;
         }
 
         private void onObject()
@@ -205,6 +206,7 @@ namespace PluginRevit
             message.data.messages = mResult.messages;
 
             setOutput(message.createPipeString("purejson"));
+            mState = EState.IDDLE;
         }
 
         private void onFail() 
@@ -215,6 +217,7 @@ namespace PluginRevit
             message.data.messages = mResult.messages;
 
             setOutput(message.createPipeString("purejson"));
+            mState = EState.IDDLE;
         }
 
         private void setEpsilonTransition()

@@ -127,9 +127,10 @@ namespace PluginRevit
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // probably no nezev ... its ok
+                Logger.Error(ex.Message);
+                existingElement = null;
             } 
 
             // family was insertde
@@ -160,9 +161,9 @@ namespace PluginRevit
 
                             insertedFamily = true;
                         }
-                        catch
+                        catch (Exception ex)
                         {
-                            
+                            Logger.Error(ex.Message);
                         }
                         
                     }
@@ -291,6 +292,7 @@ namespace PluginRevit
                 {
                     Logger.Warning(string.Format("Membrane layer {0} ({1} mm) is too thick, changing function to substrate.", i, thicknesses[i]));
                     revitMaterialFunctions[i] = MaterialFunctionAssignment.Substrate;
+                    isMembrane = false;
                 }
 
                 // dont we do not have to round a thickess of parapet

@@ -42,8 +42,8 @@ namespace PluginRevit
             PrepareProjectParameters();
             // first we have to find out if the composition already exists
             Element revitObject = null;
-            // A lookup or creation error is only logged. revitObject then stays null, and the
-            // command ends at the RFA check below.
+            // A lookup or creation error is logged and leaves revitObject null, and the command
+            // ends at the RFA check below.
             try {
                 if (revitType != null) {
                     revitObject = GetByNameAndValritraId(revitType, name, (int)data["id"], document);
@@ -70,6 +70,7 @@ namespace PluginRevit
                 }
             } catch (Exception error) {
                 Logger.Error(error.Message);
+                revitObject = null;
             }
 
             bool result = false;

@@ -43,9 +43,9 @@ namespace PluginRevit
             ElementType compoundType;
             try
             {
-                // ElementId cannot be built from a null id, so a missing result surfaces as
-                // ArgumentNullException here.
-                compoundType = document.GetElement(new ElementId(insertedCompound.id)) as ElementType;
+                // ElementId cannot be built from a null id, and an id of no element gives no
+                // type; both surface as ArgumentNullException here.
+                compoundType = document.GetElement(new ElementId(insertedCompound.id)) as ElementType ?? throw new ArgumentNullException(nameof(compoundType));
             }
             // solve the error caused by that the insertion may happen silently and be catched by Unity
             catch (ArgumentNullException e)
@@ -61,17 +61,17 @@ namespace PluginRevit
             // bind it
             foreach (Element element in selectedElements)
             {
-                // Each element receives the type cast to its own kind; if the new type is another
-                // kind, the cast yields null.
-                if (element is Wall)
+                // Each element receives the type only when it is of its own kind; an element of
+                // another kind keeps its type.
+                if (element is Wall && compoundType is WallType)
                 {
                     (element as Wall).WallType = compoundType as WallType;
                 }
-                else if (element is Floor)
+                else if (element is Floor && compoundType is FloorType)
                 {
                     (element as Floor).FloorType = compoundType as FloorType;
                 }
-                else if (element is RoofBase)
+                else if (element is RoofBase && compoundType is RoofType)
                 {
                     (element as RoofBase).RoofType = compoundType as RoofType;
                 }

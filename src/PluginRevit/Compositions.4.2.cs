@@ -50,7 +50,7 @@ namespace PluginRevit
                 {
                     if (data["data_bim"]["Common"]["FireRating"] != null && data["data_bim"]["Common"]["FireRating"] != "")
                     {
-                        this.SetBuiltInParameter(el, BuiltInParameter.DOOR_FIRE_RATING, (string)data["data_bim"]["Common"]["FireRating"]);
+                        this.SetBuiltInParameter(el, BuiltInParameter.FIRE_RATING, (string)data["data_bim"]["Common"]["FireRating"]);
                     }
                     // Wall function is set only when the element is a wall type; other elements
                     // keep their function.

@@ -58,7 +58,7 @@ namespace PluginRevit
                     }
                     if (data["data_bim"]["Pset_ManufacturerTypeInformation"]["ModelReference"] != null && data["data_bim"]["Pset_ManufacturerTypeInformation"]["ModelReference"] != "")
                     {
-                        SetBuiltInParameter<string>(el, BuiltInParameter.UNIFORMAT_CODE, (string)data["data_bim"]["Pset_ManufacturerTypeInformation"]["ModelReference"]);
+                        SetBuiltInParameter<string>(el, BuiltInParameter.ALL_MODEL_MODEL, (string)data["data_bim"]["Pset_ManufacturerTypeInformation"]["ModelReference"]);
                     }
                 }
                 if (data["data_bim"]["Common"] != null && data["data_bim"]["Common"] is JObject)

@@ -34,9 +34,9 @@ namespace PluginRevit
                     // A failed insert, or any exception here, returns false.
                     return this.InsertFamily(document, name, new_path, rfa["params"]);
                 }
-                catch
+                catch (Exception e)
                 {
-                    // do nothing
+                    Logger.Error(e.Message);
                 }
 
                 

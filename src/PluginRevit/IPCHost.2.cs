@@ -138,9 +138,7 @@ namespace PluginRevit
         {
             try
             {
-                // Written in a single-byte code page, while the reader decodes UTF-8. Outgoing
-                // text stays compatible only while it is ASCII.
-                var bytes = System.Text.Encoding.GetEncoding("windows-1250").GetBytes(toSend);
+                var bytes = System.Text.Encoding.UTF8.GetBytes(toSend);
                 this.namedPipe.Write(bytes, 0, bytes.Length);
             }
             catch

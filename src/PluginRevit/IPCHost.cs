@@ -109,11 +109,19 @@ namespace PluginRevit
                 if (flag)
                 {
                     // validConnection is cleared before connecting so that the receive side
-                    // rejects this dummy connection. Connect waits at most 100 ms.
+                    // rejects this dummy connection. Connect waits at most 100 ms; it times out
+                    // when the real client took the pipe first, whose connection stays valid.
                     using (var client = new NamedPipeClientStream(this.pipeId))
                     {
                         this.validConnection = false;
-                        client.Connect(100);
+                        try
+                        {
+                            client.Connect(100);
+                        }
+                        catch (TimeoutException)
+                        {
+                            this.validConnection = true;
+                        }
                     }
                     break;
                 }
@@ -133,7 +141,14 @@ namespace PluginRevit
                 using (var client = new NamedPipeClientStream(this.pipeId))
                 {
                     this.validConnection = false;
-                    client.Connect(100);
+                    try
+                    {
+                        client.Connect(100);
+                    }
+                    catch (TimeoutException)
+                    {
+                        this.validConnection = true;
+                    }
                 }
             }
         }

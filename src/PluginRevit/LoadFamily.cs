@@ -2,6 +2,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.Attributes;
+using System.Linq;
 
 namespace PluginRevit
 {
@@ -36,7 +37,8 @@ namespace PluginRevit
         Family family = null;
 
 
-        // family starts null, so the family is always loaded from the file here.
+        // family starts null, so the family is loaded from the file here, or taken from the
+        // project when it is already loaded there.
         if (null == family)
         {
           if (!System.IO.File.Exists(directory))
@@ -44,9 +46,13 @@ namespace PluginRevit
             Logger.Error(string.Format( "Please ensure that the sample table family file '{0}' exists in '{1}'.",
               name, path ));
 
+            transaction.RollBack();
             return Result.Failed;
           }
-          dbDoc.LoadFamily(directory, out family);
+          if (!dbDoc.LoadFamily(directory, out family))
+          {
+            family = new FilteredElementCollector(dbDoc).OfClass(typeof(Family)).FirstOrDefault(e => e.Name == name) as Family;
+          }
         }
 
         // Retrieve the family's first symbol.

@@ -56,8 +56,7 @@ namespace PluginRevit
                     {
                         foreach (Dictionary<string, string> btn in currentConfig["button"])
                         {
-                            // Throws on a button section without a name, which aborts startup.
-                            Logger.Info(btn["name"]);
+                            if (btn.ContainsKey("name")) Logger.Info(btn["name"]);
                             allButtons.Add(btn);
                         }
                     }
@@ -139,7 +138,7 @@ namespace PluginRevit
 
                     if (configButton.ContainsKey("ContextualHelpUrl"))
                     {
-                        ContextualHelp contextHelp = new ContextualHelp(ContextualHelpType.ChmFile, configButton["ContextualHelpUrl"]);
+                        ContextualHelp contextHelp = new ContextualHelp(ContextualHelpType.Url, configButton["ContextualHelpUrl"]);
                         btnRevit.SetContextualHelp(contextHelp);
                     }
 
@@ -202,8 +201,8 @@ namespace PluginRevit
         /// </summary>
         private Dictionary<string, List<Dictionary<string, string>>> ParseConfigFile(string path)
         {
-            Regex ENTRY_PATTERN = new Regex(@"\[(.*)\]");
-            Regex ENTRY_ITEM = new Regex(@"(.*)=(.*)");
+            Regex ENTRY_PATTERN = new Regex(@"^\s*\[(.*)\]\s*$");
+            Regex ENTRY_ITEM = new Regex(@"^([^=]*)=(.*)");
             string line;
             // Lines before the first header go to "global", which is never in config and so is
             // dropped.
@@ -238,8 +237,8 @@ namespace PluginRevit
                             entry = ENTRY_ITEM.Match(line);
                             if (entry.Success)
                             {
-                                // The first regex group is greedy, so the split is at the last
-                                // "=": "a=b=c" gives key "a=b". Literal "\n" becomes a newline.
+                                // The key ends at the first "=": "a=b=c" gives key "a". Literal
+                                // "\n" becomes a newline.
                                 currentEntryItem[entry.Groups[1].Value.ToString().Trim()] = entry.Groups[2].Value.ToString().Trim().Replace("\\n", "\n");
                             }
                         }

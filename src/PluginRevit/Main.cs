@@ -55,7 +55,7 @@ namespace PluginRevit
                     {
                         foreach (Dictionary<string, string> b in configPart["button"])
                         {
-                            Logger.Info(b["name"]);
+                            if (b.ContainsKey("name")) Logger.Info(b["name"]);
                             buttonList.Add(b);
                         };
                     };
@@ -207,11 +207,11 @@ namespace PluginRevit
 
         Dictionary<string, List<Dictionary<string, string>>> ParseConfigFile(string path)
         {
-            // Any line containing text between square brackets counts as a section header, even a
-            // key=value line. The match is greedy, so "[a] [b]" names a section "a] [b".
-            Regex partNameRegexp = new Regex(@"\[(.*)\]");
-            // Greedy first group splits at the last '=': "a=b=c" gives key "a=b" and value "c".
-            Regex keyValueRegexp = new Regex(@"(.*)=(.*)");
+            // A line holding only text between square brackets is a section header. The match is
+            // greedy, so "[a] [b]" names a section "a] [b".
+            Regex partNameRegexp = new Regex(@"^\s*\[(.*)\]\s*$");
+            // The key ends at the first '=': "a=b=c" gives key "a" and value "b=c".
+            Regex keyValueRegexp = new Regex(@"^([^=]*)=(.*)");
             string line;
             // Lines before the first header fill a part named "global", which is never a key in
             // config, so those values are dropped.

@@ -23,9 +23,9 @@ namespace PluginRevit
                     // scope must be committed before it is disposed, or the changes are lost.
                     Asset renderingAsset = editScope.Start(aae.Id);
                     AssetPropertyDoubleArray4d generic_diffuse = renderingAsset.FindByName("generic_diffuse") as AssetPropertyDoubleArray4d;
-                    // The colour is written only when the diffuse property accepts it. Otherwise
-                    // the asset is committed without being changed.
-                    if (generic_diffuse.IsValidValue(material.Color))
+                    // The colour is written only when the asset has a diffuse colour that accepts
+                    // it. Otherwise the asset is committed without being changed.
+                    if (generic_diffuse != null && generic_diffuse.IsValidValue(material.Color))
                     {
                         generic_diffuse.SetValueAsColor(material.Color);
                     }
@@ -145,7 +145,7 @@ namespace PluginRevit
 
                 // With ignoreThisMat set, a name already held by this material counts as free, so
                 // a material whose name is unique keeps it instead of gaining a suffix.
-                if (curMat == null || (ignoreThisMat && curMat == mat))
+                if (curMat == null || (ignoreThisMat && curMat.Id == mat.Id))
                 {
                     mat.Name = tmpName;
                     return;

@@ -15,9 +15,9 @@ namespace PluginRevit
             if (aae != null) {
                 using (AppearanceAssetEditScope editScope = new AppearanceAssetEditScope(document)) {
                     AssetPropertyDoubleArray4d d = editScope.Start(aae.Id).FindByName("generic_diffuse") as AssetPropertyDoubleArray4d;
-                    // The colour is written only when the diffuse property accepts it; otherwise
-                    // the scope commits with no change.
-                    if (d.IsValidValue(material.Color)) d.SetValueAsColor(material.Color);
+                    // The colour is written only when the asset has a diffuse colour that accepts
+                    // it; otherwise the scope commits with no change.
+                    if (d != null && d.IsValidValue(material.Color)) d.SetValueAsColor(material.Color);
                     editScope.Commit(true);
                 }
             }
@@ -57,7 +57,7 @@ namespace PluginRevit
                 string tmpName;
                 if (i > 0) tmpName = name + " (" + i + ")";
                 else tmpName = name;
-                if (GetByName(tmpName) == null) return tmpName;
+                if (GetByName(tmpName, doc) == null) return tmpName;
             }
             return null;
         }
@@ -92,10 +92,10 @@ namespace PluginRevit
                 string tmpName;
                 if (i == 0) tmpName = mat.Name;
                 else tmpName = mat.Name + " (" + i + ")";
-                var material = GetByName(tmpName);
+                var material = GetByName(tmpName, doc);
                 // With ignoreThisMat, a material whose current name belongs only to itself keeps
                 // it; without it, its own name counts as taken and it gets a suffix.
-                if (material == null || (ignoreThisMat && material == mat))
+                if (material == null || (ignoreThisMat && material.Id == mat.Id))
                 {
                     mat.Name = tmpName;
                     return;

@@ -75,8 +75,11 @@ namespace PluginRevit
                         return response;
                     }
                 }
-            } catch {
-                
+            } catch (Exception ex) {
+                Logger.Error(ex.Message);
+                response.messages.Add(ex.Message);
+                response.id = 0;
+                return response;
             }
             if (newMaterial == null)
             {

@@ -85,7 +85,7 @@ namespace PluginRevit
                 {
                     try
                     {
-                        using (System.IO.Stream outputStream = System.IO.File.OpenWrite(outputPath))
+                        using (System.IO.Stream outputStream = System.IO.File.Create(outputPath))
                         {
                             inputStream.CopyTo(outputStream);
                         }

@@ -126,7 +126,7 @@ namespace PluginRevit
         /// </summary>
         protected bool SetBuiltInParameter<T>(Element el, BuiltInParameter param, dynamic value)
         {
-            if (el != null && value != null && value != "")
+            if (el != null && value != null && (value as string) != "")
             {
                 try
                 {

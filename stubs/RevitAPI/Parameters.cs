@@ -17,7 +17,7 @@ namespace Autodesk.Revit.DB
         ALL_MODEL_TYPE_COMMENTS = -1002002,
         ALL_MODEL_URL = -1002003,
         ALL_MODEL_MANUFACTURER = -1002004,
-        UNIFORMAT_CODE = -1002005,
+        ALL_MODEL_MODEL = -1002005,
         FIRE_RATING = -1002006,
     }
 
@@ -40,7 +40,7 @@ namespace Autodesk.Revit.DB
             [BuiltInParameter.ALL_MODEL_TYPE_COMMENTS] = "Type Comments",
             [BuiltInParameter.ALL_MODEL_URL] = "URL",
             [BuiltInParameter.ALL_MODEL_MANUFACTURER] = "Manufacturer",
-            [BuiltInParameter.UNIFORMAT_CODE] = "Assembly Code",
+            [BuiltInParameter.ALL_MODEL_MODEL] = "Model",
             [BuiltInParameter.FIRE_RATING] = "Fire Rating",
         };
 

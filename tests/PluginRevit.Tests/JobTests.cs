@@ -66,7 +66,7 @@ public class JobTests
         var materials = type.GetCompoundStructure().GetLayers().Select(l => doc.GetElement(l.MaterialId));
         Assert.Equal(new[] { "Omítka vnější 2201", "Zdivo HELUZ M5 1201", "Omítka vnitřní 2202" },
             materials.Select(m => m.Name + " " + m.ParametersMap["VALRITRA_ID"].AsInteger()));
-        var names = new[] { "VALRITRA_ID", "Description", "Type Comments", "URL", "Manufacturer", "Assembly Code", "Fire Rating",
+        var names = new[] { "VALRITRA_ID", "Description", "Type Comments", "URL", "Manufacturer", "Model", "Fire Rating",
             "CCI 3 Funkční systémy - kód", "CCI 5 Komponenty - kód", "FunctionalUnitReference", "ClimateChangePerUnit", "TotalPrimaryEnergyConsumptionPerUnit" };
         Assert.Equal(new[] { "3201", "Obvodová stěna s omítkami", "Obvodová stěna", "https://catalogue.example/s1", "Výrobce", "S1", "REI 90",
             "B12", "C3", "1 m2 konstrukce", "1.5", "8.5" }, names.Select(n => type.ParametersMap[n].AsValueString()));
@@ -101,6 +101,8 @@ public class JobTests
         var starter = new EventStarter(semaphore);
         starter.setCommandData(new ExternalCommandData(ui));
         starter.setBrowserReference(new Browser { lastPipeMessage = EmbeddedResourceLoader.LoadFile("floor-inset-overwrite.txt") });
+        // An older, longer sample is replaced whole when the runner extracts the current one.
+        File.WriteAllText(PluginAppData.GetSampleDocumentLocation("2024"), new string('x', 1 << 16));
 
         starter.Execute(ui);
 
@@ -125,6 +127,8 @@ public class JobTests
         var symbol = (FamilySymbol)ui.ActiveUIDocument.PlacementRequests.Single();
         Assert.Equal((333.0, 1.0), (Math.Round(symbol.ParametersMap["Height"].AsDouble() * 304.8, 6), symbol.ParametersMap["Width"].AsDouble()));
         Assert.False(doc.IsModifiable);
+        // Run again, the family is already in the project.
+        Assert.Equal(Result.Succeeded, command.Execute(new ExternalCommandData(ui), ref message, new ElementSet()));
 
         File.Delete(rfa);
         Assert.Equal(Result.Failed, command.Execute(new ExternalCommandData(ui), ref message, new ElementSet()));

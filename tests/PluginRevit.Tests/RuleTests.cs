@@ -180,10 +180,8 @@ public class RuleTests
         Assert.Equal((6, "W1"), (symbol.ParametersMap["Panes"].AsInteger(), symbol.ParametersMap["Code"].AsString()));
     }
 
-    static string Reply(IUserCommandRunner runner, string json)
+    static string Reply(CommunicationAutomaton automaton, string json)
     {
-        var automaton = new CommunicationAutomaton();
-        automaton.SetCommandRunner(runner);
         automaton.ProcessMessage("purejson|" + json, out string reply);
         return reply;
     }
@@ -191,17 +189,21 @@ public class RuleTests
     [Fact]
     public void AutomatonAsksWhenTheMaterialExistsAndReportsAFailure()
     {
-        var runner = Revit.Runner(Revit.Open());
+        // One automaton answers every request in turn.
+        var automaton = new CommunicationAutomaton();
+        automaton.SetCommandRunner(Revit.Runner(Revit.Open()));
         const string insert = "{type: 'materialy', command: 'insert', messageId: 'm1', data: {id: 7, nazev: 'Cihla'}, options: {}}";
 
-        var ok = new PipeMessage(Reply(runner, insert));
-        var ask = new PipeMessage(Reply(runner, insert));
+        var ok = new PipeMessage(Reply(automaton, insert));
+        var ask = new PipeMessage(Reply(automaton, insert));
         // No name: the runner turns the exception into SYSTEM_FAIL.
-        var failed = new PipeMessage(Reply(runner, "{type: 'materialy', command: 'insert', messageId: 'm3', data: {id: 8}}"));
+        var failed = new PipeMessage(Reply(automaton, "{type: 'materialy', command: 'insert', messageId: 'm3', data: {id: 8}}"));
+        var again = new PipeMessage(Reply(automaton, insert.Replace("m1", "m4").Replace("{}}", "{action: 'getexisting'}}")));
 
         Assert.Equal((PipeMessage.ECommand.OK, "m1"), (ok.command, ok.responseId));
         Assert.Equal((PipeMessage.ECommand.EXIST_ASK, PipeMessage.EType.MATERIAL, "Cihla", ""), (ask.command, ask.subtype, (string)ask.data.name, ask.responseId));
         Assert.Equal((PipeMessage.ECommand.FAILED, "m3", 1), (failed.command, failed.responseId, ((JArray)failed.data.messages).Count));
+        Assert.Equal((PipeMessage.ECommand.OK, "m4"), (again.command, again.responseId));
     }
 
     [Theory]

@@ -125,7 +125,7 @@ namespace PluginRevit.test
             runner.PrepareRunner();
 
             var data = EmbeddedResourceLoader.LoadJSON("material-heluz-m5.json");
-            var options = EmbeddedResourceLoader.LoadJSON("options-overwrite.json");
+            var options = EmbeddedResourceLoader.LoadJSON("options-rename.json");
 
             return runner.runMaterialInsertTransaction(data, options).status;
         }
@@ -136,7 +136,7 @@ namespace PluginRevit.test
             runner.PrepareRunner();
 
             var data = EmbeddedResourceLoader.LoadJSON("material-heluz-m5.json");
-            var options = EmbeddedResourceLoader.LoadJSON("options-rename.json");
+            var options = EmbeddedResourceLoader.LoadJSON("options-overwrite.json");
 
             return runner.runMaterialInsertTransaction(data, options).status;
         }

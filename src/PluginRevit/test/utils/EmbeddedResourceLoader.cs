@@ -63,7 +63,7 @@ namespace PluginRevit.test.utils
             {
                 if (stream != null)
                 {
-                    using (var file = System.IO.File.OpenWrite(destinationPath))
+                    using (var file = System.IO.File.Create(destinationPath))
                     {
                         stream.CopyTo(file);
                         // Returning inside the using blocks still disposes both streams; only a

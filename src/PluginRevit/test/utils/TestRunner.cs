@@ -63,7 +63,7 @@ namespace PluginRevit.test.utils
             {
                 // A null client is rejected here, at registration, rather than failing later
                 // inside sendUpdate.
-                throw new InvalidCastException("addTesterClient client is null");
+                throw new ArgumentNullException(nameof(testerClient), "addTesterClient client is null");
             }
             this.testerClientList.Add(testerClient);
             return this;
