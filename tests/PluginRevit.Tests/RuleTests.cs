@@ -198,7 +198,7 @@ public class RuleTests
         var ask = new PipeMessage(Reply(automaton, insert));
         // No name: the runner turns the exception into SYSTEM_FAIL.
         var failed = new PipeMessage(Reply(automaton, "{type: 'materialy', command: 'insert', messageId: 'm3', data: {id: 8}}"));
-        var again = new PipeMessage(Reply(automaton, insert.Replace("m1", "m4").Replace("{}}", "{action: 'getexisting'}}")));
+        var again = new PipeMessage(Reply(automaton, "{type: 'materialy', command: 'insert', messageId: 'm4', data: {id: 7, nazev: 'Cihla'}, options: {action: 'getexisting'}}"));
 
         Assert.Equal((PipeMessage.ECommand.OK, "m1"), (ok.command, ok.responseId));
         Assert.Equal((PipeMessage.ECommand.EXIST_ASK, PipeMessage.EType.MATERIAL, "Cihla", ""), (ask.command, ask.subtype, (string)ask.data.name, ask.responseId));
