@@ -1,6 +1,0 @@
-namespace PluginRevit
-{
-  partial class Compositions : UserCommand
-  {
-  }
-}
