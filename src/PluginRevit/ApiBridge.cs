@@ -91,8 +91,8 @@ namespace PluginRevit
                     Logger.Info(unit);
                     if (unit != null)
                     {
-                        object value2 = DisplayUnitTypeType.GetField(unit, BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-                        value = UnitUtils.ConvertToInternalUnits(value, (dynamic)value2);
+                        object unitValue = DisplayUnitTypeType.GetField(unit, BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                        value = UnitUtils.ConvertToInternalUnits(value, (dynamic)unitValue);
                     }
                 }
                 catch { }
@@ -102,7 +102,7 @@ namespace PluginRevit
             {
                 try
                 {
-                    Type DisplayUnitTypeType = Type.GetType("Autodesk.Revit.DB.UnitTypeId, RevitAPI");
+                    Type UnitTypeIdType = Type.GetType("Autodesk.Revit.DB.UnitTypeId, RevitAPI");
                     if (unit == "mm") { unit = "Millimeters"; }
                     else if (unit == "cm") { unit = "Centimeters"; }
                     else if (unit == "m") { unit = "Meters"; }
@@ -124,8 +124,8 @@ namespace PluginRevit
                     Logger.Info(unit);
                     if (unit != null)
                     {
-                        object value2 = DisplayUnitTypeType.GetProperty(unit, BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic).GetValue(null, null);
-                        value = UnitUtils.ConvertToInternalUnits(value, (dynamic)value2);
+                        object unitValue = UnitTypeIdType.GetProperty(unit, BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic).GetValue(null, null);
+                        value = UnitUtils.ConvertToInternalUnits(value, (dynamic)unitValue);
                     }
                 }
                 catch { }

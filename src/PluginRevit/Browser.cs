@@ -14,7 +14,6 @@ namespace PluginRevit {
         public ExternalCommandData commandData;
         public EventHandler evHandler;
         private ProcessHost process;
-        private int ok = -1;
         private bool running = true;
         private Semaphore semaphore;
         private EventStarter starter;

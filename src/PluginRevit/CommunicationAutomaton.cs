@@ -23,7 +23,7 @@ namespace PluginRevit
 
         private EState mState;
         private PipeMessage mParsedMessage;
-        private bool mEpsilonTransiotion;
+        private bool mEpsilonTransition;
         private IUserCommandRunner mCommandRunner;
         private UserCommandResult mResult;
 
@@ -50,7 +50,7 @@ namespace PluginRevit
             {
                 // Cleared on every pass, so the loop stops at the first handler that does not call
                 // setEpsilonTransition; only EXISTS, END, FAIL and OBJECT stop it.
-                mEpsilonTransiotion = false;
+                mEpsilonTransition = false;
                 switch (mState)
                 {
                     case EState.IDDLE:
@@ -80,7 +80,7 @@ namespace PluginRevit
                     default:
                         throw new InvalidOperationException("Invalid state");
                 }
-            } while (mEpsilonTransiotion);
+            } while (mEpsilonTransition);
 
             // mOutput persists between calls, so a pass that never calls setOutput returns the
             // previous reply unchanged.
@@ -222,7 +222,7 @@ namespace PluginRevit
 
         private void setEpsilonTransition()
         {
-            mEpsilonTransiotion = true;
+            mEpsilonTransition = true;
         }
 
         private void setOutput(string output)

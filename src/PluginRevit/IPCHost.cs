@@ -82,12 +82,12 @@ namespace PluginRevit
         /// </summary>
         public void CheckIfBrowserIsRunning()
         {
-            bool flag = false;
+            bool releaseWait = false;
             while (this.running <= 2 && !this.namedPipe.IsConnected)
             {
                 if (this.checkRunningTime >= 30000)
                 {
-                    flag = true;
+                    releaseWait = true;
                 }
                 if (this.running == 0)
                 {
@@ -98,15 +98,15 @@ namespace PluginRevit
                     else if (this.childProcess != null && this.childProcess.HasExited)
                     {
                         this.running += 2;
-                        flag = true;
+                        releaseWait = true;
                     }
                 }
                 else if (this.childProcess == null || (this.childProcess != null && this.childProcess.HasExited))
                 {
-                    flag = true;
+                    releaseWait = true;
                     this.running++;
                 }
-                if (flag)
+                if (releaseWait)
                 {
                     // validConnection is cleared before connecting so that the receive side
                     // rejects this dummy connection. Connect waits at most 100 ms; it times out
@@ -192,38 +192,38 @@ namespace PluginRevit
         /// </summary>
         public bool RecieveMessageFromPipe(ref string message)
         {
-            bool downline = false;
+            bool clientDown = false;
             if (!validConnection) { return false; }
             try
             {
 
-                int _bufferSize = 1024;
-                byte[] messageBytes = new byte[_bufferSize];
+                int bufferSize = 1024;
+                byte[] messageBytes = new byte[bufferSize];
                 byte[] result = new byte[0];
 
                 while (true)
                 {
-                    int m_bytesReceived = namedPipe.Read(messageBytes, 0, _bufferSize);
+                    int bytesReceived = namedPipe.Read(messageBytes, 0, bufferSize);
                     // Trims a short chunk so only bytes actually read are appended.
-                    if (m_bytesReceived < _bufferSize)
+                    if (bytesReceived < bufferSize)
                     {
-                        messageBytes = messageBytes.Take(m_bytesReceived).ToArray();
+                        messageBytes = messageBytes.Take(bytesReceived).ToArray();
                     }
                     result = result.Concat(messageBytes).ToArray();
                     if (!namedPipe.IsMessageComplete)
                     {
-                        if (childProcess != null && childProcess != null && !childProcess.HasExited)
+                        if (childProcess != null && !childProcess.HasExited)
                         {
                             continue;
                         } else
                         {
-                            downline = true;
+                            clientDown = true;
                         }
                     }
                     break;
                 }
 
-                message = Encoding.UTF8.GetString(result.ToArray());
+                message = Encoding.UTF8.GetString(result);
                 if (string.IsNullOrEmpty(message))
                 {
                     return false;
@@ -235,7 +235,7 @@ namespace PluginRevit
                 Console.WriteLine("AsyncReceive ERROR: {0}", ex.Message);
                 return false;
             }
-            if (downline)
+            if (clientDown)
             {
                 Logger.Info("client down");
                 return false;

@@ -24,8 +24,6 @@ namespace PluginRevit
 
       try
       {
-        var host = new ProcessHost();
-
         string name = "WIN_TEST";
         string ext = "rfa";
 
@@ -33,7 +31,7 @@ namespace PluginRevit
           System.Environment.SpecialFolder.ApplicationData),
           "VALRITRA BIM Plugin/families");
         
-        string directory = System.IO.Path.Combine(path, name + "." + ext);
+        string familyFile = System.IO.Path.Combine(path, name + "." + ext);
         Family family = null;
 
 
@@ -41,7 +39,7 @@ namespace PluginRevit
         // project when it is already loaded there.
         if (null == family)
         {
-          if (!System.IO.File.Exists(directory))
+          if (!System.IO.File.Exists(familyFile))
           {
             Logger.Error(string.Format( "Please ensure that the sample table family file '{0}' exists in '{1}'.",
               name, path ));
@@ -49,7 +47,7 @@ namespace PluginRevit
             transaction.RollBack();
             return Result.Failed;
           }
-          if (!dbDoc.LoadFamily(directory, out family))
+          if (!dbDoc.LoadFamily(familyFile, out family))
           {
             family = new FilteredElementCollector(dbDoc).OfClass(typeof(Family)).FirstOrDefault(e => e.Name == name) as Family;
           }

@@ -240,7 +240,7 @@ namespace PluginRevit
                             }
 
 
-                            partName = match.Groups[1].Value.ToString().Trim();
+                            partName = match.Groups[1].Value.Trim();
                             part = new Dictionary<string, string>();
 
 
@@ -256,7 +256,7 @@ namespace PluginRevit
                             {
                                 // A literal backslash-n in a value becomes a real line break, so
                                 // tooltips can span several lines from one config line.
-                                part[match.Groups[1].Value.ToString().Trim()] = match.Groups[2].Value.ToString().Trim().Replace("\\n", "\n");
+                                part[match.Groups[1].Value.Trim()] = match.Groups[2].Value.Trim().Replace("\\n", "\n");
                             };
                         };
                     }

@@ -220,8 +220,7 @@ namespace PluginRevit
             {
                 // This is a reverse lookup; it returns a unique key because each enum value
                 // appears only once in the mapper.
-                var serialCommand = commandMapper.FirstOrDefault(pair => pair.Value == command).Key as string;
-                return serialCommand;
+                return commandMapper.FirstOrDefault(pair => pair.Value == command).Key;
             }
             else
             {
@@ -244,8 +243,7 @@ namespace PluginRevit
         {
             if (typeMapper.ContainsValue(type))
             {
-                var serialType = typeMapper.FirstOrDefault(pair => pair.Value == type).Key as string;
-                return serialType;
+                return typeMapper.FirstOrDefault(pair => pair.Value == type).Key;
             }
             else
             {

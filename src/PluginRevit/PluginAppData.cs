@@ -58,8 +58,8 @@ namespace PluginRevit
         {
             // The existence of the file is not checked; call ExtractSampleDocument first if it may
             // be missing.
-            string rfa = "sample" + version + ".rvt";
-            return System.IO.Path.Combine(GetDataPath(), rfa);
+            string fileName = "sample" + version + ".rvt";
+            return System.IO.Path.Combine(GetDataPath(), fileName);
         }
 
         /// <summary>
@@ -67,10 +67,10 @@ namespace PluginRevit
         /// </summary>
         public static void ExtractSampleDocument(string version)
         {
-            string rfa = "sample" + version + ".rvt";
+            string fileName = "sample" + version + ".rvt";
             // The name follows the embedded-resource pattern of namespace, folder and file, so the
             // sample must be embedded under a samples folder.
-            string resourceName = "PluginRevit.samples." + rfa;
+            string resourceName = "PluginRevit.samples." + fileName;
             string outputPath = PluginAppData.GetSampleDocumentLocation(version);
 
             using (System.IO.Stream inputStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
@@ -79,7 +79,7 @@ namespace PluginRevit
                 {
                     // A missing resource is raised to the caller, while write failures below are
                     // only logged.
-                    throw new System.IO.IOException("Resource file not found " + rfa + ".");
+                    throw new System.IO.IOException("Resource file not found " + fileName + ".");
                 }
                 else
                 {
