@@ -44,11 +44,11 @@ namespace PluginQuabevan
             // assembly, e.g. Plugin.dll gives Plugin\cefsimple.exe.
             path = path.Substring(0, path.LastIndexOf("."));
 
-            string re = "https://bimplugin-host.example/www/bimplugin/?os=win&build=1.000";
+            string url = "https://bimplugin-host.example/www/bimplugin/?os=win&build=1.000";
 
             // A failed start is only logged; the loop below returns at once if the connection is
             // not valid.
-            if (!process.Start("BrowserPipeName", path + "\\cefsimple.exe", "--url=\"" + re + "\""))
+            if (!process.Start("BrowserPipeName", path + "\\cefsimple.exe", "--url=\"" + url + "\""))
             {
                 Logger.Error("process.Start, probably CreatePipe.");
             }
@@ -91,8 +91,8 @@ namespace PluginQuabevan
                 // Reset before each dispatch so a message no handler claims gets the empty reply.
                 ok = -1;
                 Event ev = new Event("receivePipeMessage");
-                PipeMessage @struct = new PipeMessage(data);
-                ev.set("message", @struct);
+                PipeMessage message = new PipeMessage(data);
+                ev.set("message", message);
 
                 evHandler.trigger(ev);
                 // Every received message gets exactly one reply, keeping the pipe in
@@ -103,18 +103,18 @@ namespace PluginQuabevan
                 }
                 else
                 {
-                    PipeMessage struct2 = new PipeMessage(null);
+                    PipeMessage reply = new PipeMessage(null);
                     // Message id "0" is treated as no id, so the reply carries no responseId.
-                    if (@struct.messageId != null && @struct.messageId != "0")
+                    if (message.messageId != null && message.messageId != "0")
                     {
-                        struct2.responseId = @struct.messageId;
+                        reply.responseId = message.messageId;
                     }
-                    struct2.command = "FAILED";
+                    reply.command = "FAILED";
                     if (ok == 1)
                     {
-                        struct2.command = "OK";
+                        reply.command = "OK";
                     }
-                    process.SendMessageToPipe(struct2.createPipeString("purejson"));
+                    process.SendMessageToPipe(reply.createPipeString("purejson"));
                 }
             }
             Logger.Info("message loop ended");
@@ -157,7 +157,7 @@ namespace PluginQuabevan
                             var command = message.command;
                             // Maps the command to a controller method name, e.g. "insert" to
                             // "Insert".
-                            var methodTrigger = char.ToUpper(command[0]) + command.Substring(1);
+                            var methodName = char.ToUpper(command[0]) + command.Substring(1);
                             var subtype = message.subtype;
 
                             Controller ctrl = null;
@@ -176,12 +176,12 @@ namespace PluginQuabevan
                                 Logger.Info("Starting transactions");
                                 try
                                 {
-                                    var m = ctrl.GetType().GetMethod(methodTrigger);
-                                    if (m != null)
+                                    var method = ctrl.GetType().GetMethod(methodName);
+                                    if (method != null)
                                     {
                                         // The invoked method must return int; any other return
                                         // type throws on the cast.
-                                        success = (int)m.Invoke(ctrl, new object[] { message.data, response, message.options });
+                                        success = (int)method.Invoke(ctrl, new object[] { message.data, response, message.options });
                                     }
                                 }
                                 catch (Exception ex)

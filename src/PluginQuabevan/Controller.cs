@@ -55,7 +55,7 @@ namespace PluginQuabevan
         {
             int cnt = 0;
             string value;
-            Dictionary<string, string> list = new Dictionary<string, string>();
+            Dictionary<string, string> labelValues = new Dictionary<string, string>();
 
             foreach (dynamic param in parameters)
             {
@@ -81,7 +81,7 @@ namespace PluginQuabevan
 
                         // A repeated label makes Add throw; the catch below logs it and keeps the
                         // first value, so later duplicates are dropped rather than overwriting.
-                        list.Add((string)param ["label"], value);
+                        labelValues.Add((string)param ["label"], value);
                     }
                 }
                 catch (Exception ex)
@@ -92,9 +92,9 @@ namespace PluginQuabevan
 
 
             // The array has exactly one slot per accepted label, so cnt never runs past its end.
-            Ck2dMgd.ZenverixBubblePair[] pairs = new Ck2dMgd.ZenverixBubblePair[list.Count];
+            Ck2dMgd.ZenverixBubblePair[] pairs = new Ck2dMgd.ZenverixBubblePair[labelValues.Count];
 
-            foreach (KeyValuePair<string, string> prm in list)
+            foreach (KeyValuePair<string, string> prm in labelValues)
             {               
                 pairs[cnt] = new Ck2dMgd.ZenverixBubblePair();
                 pairs[cnt].m_name = StripTags(prm.Key);

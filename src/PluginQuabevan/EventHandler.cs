@@ -39,9 +39,9 @@ namespace PluginQuabevan
         {
             // Throws when no callback was ever registered for this type; a type whose callbacks
             // were all removed just runs nothing.
-            foreach (var _event in _on[ev.type])
+            foreach (var cb in _on[ev.type])
             {
-                doCallback(_event.Value, ev);
+                doCallback(cb.Value, ev);
             }
         }
     }

@@ -192,16 +192,16 @@ namespace PluginQuabevan
 
         public void CheckIfBrowserIsRunning()
         {
-            bool ok = false;
+            bool releaseWait = false;
             // Polls every 500 ms until the client connects or the child process is judged gone.
-            // Once ok is set the loop ends via break after one dummy connect.
+            // Once releaseWait is set the loop ends via break after one dummy connect.
             while (running <= 2 && !namedPipe.IsConnected)
             {
                 // 30000 ms of polling, about 60 iterations, ends the wait even if the child is
                 // still alive.
                 if (checkRunningTime >= 30000)
                 {
-                    ok = true;
+                    releaseWait = true;
                 }
                 if (running == 0)
                 {
@@ -213,23 +213,23 @@ namespace PluginQuabevan
                         // A child that started and already exited skips straight past the running
                         // <= 2 limit.
                         running += 2; // go direct to false when childprocess start but quit
-                        ok = true;
+                        releaseWait = true;
                     }
                 }
                 else if (childProcess == null || (!(childProcess == null) && childProcess.HasExited))
                 {
-                    ok = true;
+                    releaseWait = true;
                     running++;
                 }
-                if (ok)
+                if (releaseWait)
                 {
                     // WaitForConnection blocks with no timeout; connecting a throwaway client
                     // releases it. validConnection is cleared first so RecieveMessageFromPipe
                     // refuses to read from this fake connection.
-                    using (var handle = new NamedPipeClientStream(pipeId))
+                    using (var client = new NamedPipeClientStream(pipeId))
                     {
                         validConnection = false;
-                        handle.Connect(100);
+                        client.Connect(100);
                     }
                     break;
                 }
@@ -245,10 +245,10 @@ namespace PluginQuabevan
             Thread.Sleep(10000);
             if (!namedPipe.IsConnected)
             {
-                using (var handle = new NamedPipeClientStream(pipeId))
+                using (var client = new NamedPipeClientStream(pipeId))
                 {
                     validConnection = false;
-                    handle.Connect(100);
+                    client.Connect(100);
                 }
             }
         }
@@ -289,24 +289,23 @@ namespace PluginQuabevan
 
         public bool RecieveMessageFromPipe(ref string message)
         {
-            bool noMessage = false;
+            bool clientDown = false;
             if (!validConnection)
             {
                 return false;
             }
             try
             {
-                int bufferSizea = 1024;
-                byte[] buffer = new byte[bufferSizea];
+                int bufferSize = 1024;
+                byte[] buffer = new byte[bufferSize];
                 byte[] bytes = new byte[0];
-                System.Text.StringBuilder messageBuilder = new StringBuilder();
                 do
                 {
                     // read bytes
-                    int numBytes = namedPipe.Read(buffer, 0, bufferSizea);
+                    int numBytes = namedPipe.Read(buffer, 0, bufferSize);
                     // A short read trims the buffer to the bytes actually read; the buffer then
                     // stays at that smaller size for any later reads of the same message.
-                    if (numBytes < bufferSizea)
+                    if (numBytes < bufferSize)
                         buffer = buffer.Take(numBytes).ToArray();
                     bytes = bytes.Concat(buffer).ToArray();
 
@@ -316,7 +315,7 @@ namespace PluginQuabevan
                         // reading stops and the call returns false after logging.
                         if (childProcess == null || (childProcess != null && childProcess.HasExited))
                         {
-                            noMessage = true;
+                            clientDown = true;
                             break;
                         }
                     }
@@ -326,7 +325,7 @@ namespace PluginQuabevan
                 while (true);
                 // Bytes are collected across reads and decoded once, so a multi-byte UTF-8
                 // character split across reads is decoded correctly.
-                message = Encoding.UTF8.GetString(bytes.ToArray());
+                message = Encoding.UTF8.GetString(bytes);
                 if (String.IsNullOrEmpty(message))
                 {
                     return false;
@@ -339,7 +338,7 @@ namespace PluginQuabevan
                 return false;
             }
 
-            if (noMessage)
+            if (clientDown)
             {   
                 Logger.Info("client down");
                 return false;

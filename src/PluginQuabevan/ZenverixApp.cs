@@ -9,13 +9,13 @@ namespace PluginQuabevan
         public bool getFloorStruct(out string structName, out ZenverixFloorLayer[] structLays)
         {
             ResponseData data;
-            Browser zenverix;
+            Browser browser;
 
             data = new ZenverixFloorLayerResponse();
-            zenverix = new Browser(data);
+            browser = new Browser(data);
             // Execute is expected to block until the dialog closes, since the response is read
             // right after.
-            zenverix.Execute();
+            browser.Execute();
 
             structName = data.structName; 
             structLays = data.structLays;
@@ -28,12 +28,12 @@ namespace PluginQuabevan
         public bool getBubble(out ZenverixBubblePair[] bubblePairs)
         {
             ResponseData data;
-            Browser zenverix;
+            Browser browser;
 
             data = new ZenverixBubblePairResponse();
-            zenverix = new Browser(data);
+            browser = new Browser(data);
 
-            zenverix.Execute();
+            browser.Execute();
 
             bubblePairs = data.bubblePairs;
 
