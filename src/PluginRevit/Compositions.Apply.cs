@@ -107,13 +107,11 @@ namespace PluginRevit
                 return UserCommandResult.CreateFail().AddMessage(message);
             }
 
-            // The dynamic casts let the Insert overload be chosen from the runtime types of data
-            // and options.
-            UserCommandResult result = Insert((dynamic)data, (dynamic)options);
+            UserCommandResult result = Insert(data, options);
 
-            // Any nonzero status counts as not created, and that result is returned to the caller
+            // Any status other than SUCCESS counts as not created, and that result is returned to the caller
             // unchanged.
-            if ((int)result.status != 0)
+            if (result.status != UserCommandResult.ECommandResult.SUCCESS)
             {
                 Logger.Info("Insert was not success, forwarding exists or any sort of failure.");
                 return result;
@@ -157,7 +155,7 @@ namespace PluginRevit
                         ceiling.ChangeTypeId(type!.Id);
                     }
                 }
-                else if (item is CeilingAndFloor compound)
+                else if (item is CeilingAndFloor)
                 {
                     // Floor and Ceiling both derive from CeilingAndFloor, so they must be tested
                     // first. Only other CeilingAndFloor elements reach this branch, and nothing is

@@ -73,15 +73,15 @@ namespace PluginRevit
                 revitObject = null;
             }
 
-            bool result = false;
+            bool rfaInserted = false;
             if (this.HasRFAFamily(data)) {
-                result= this.InsertRFAFamily(data);
+                rfaInserted= this.InsertRFAFamily(data);
             }
 
             if (revitObject == null) {
                 // An unsupported type still counts as success when its RFA family was inserted,
                 // and 1 is returned as the id.
-                if ((revitType == null) & result) {
+                if ((revitType == null) & rfaInserted) {
                     return UserCommandResult.CreateSuccess(1);
                 }
                 return UserCommandResult.CreateFail();
@@ -100,7 +100,7 @@ namespace PluginRevit
             Logger.Info($"Jadro\n\tlayersAboveWrap {layersAboveWrap}\n\tlayersBellowWrap {layersBellowWrap}");
             // -8 marks an index that does not apply to this type and is never passed on. -1 marks
             // an applicable index that is missing from the data, since 0 is a valid layer.
-            int structuralIndex = (int)-8;
+            int structuralIndex = -8;
             if (type == "Wall" || type == "Floor" || type == "Slab") {
                 if (ExtractStructuralLayerIndex(data, ref structuralIndex) == false) {
                     Logger.Info("StructuralLayerIndex is not part of the composite.");
@@ -108,7 +108,7 @@ namespace PluginRevit
                 }
             }
             Logger.Info($"Structural index {structuralIndex}");
-            int variableIndex = (int)-8;
+            int variableIndex = -8;
             if (type == "Floor" || type == "Slab" || type == "Roof") {
                 if (ExtractVariableLayerIndex(data, ref variableIndex) == false) {
                     Logger.Info("VariableLayerIndex is not part of the composite.");
@@ -155,27 +155,27 @@ namespace PluginRevit
             // Check precise dimensions
             List<string> widthFunctionData = new List<string>();
             for (int i = 0; i < functionData.Count; i++) {
-                bool isMeasurable = functionData[i] == MaterialFunctionAssignment.Finish1 ||
+                bool isFinish = functionData[i] == MaterialFunctionAssignment.Finish1 ||
                     functionData[i] == MaterialFunctionAssignment.Finish2;
-                bool isVariable = functionData[i] == MaterialFunctionAssignment.Membrane;
+                bool isMembrane = functionData[i] == MaterialFunctionAssignment.Membrane;
                 // A membrane 4 mm or thicker, by absolute value, becomes substrate.
-                if (isVariable && Math.Abs(widthData[i]) >= 4) {
+                if (isMembrane && Math.Abs(widthData[i]) >= 4) {
                     Logger.Warning($"Membrane layer {i} ({widthData[i]} mm) is too thick, " +
                         "changing function to substrate.");
                     functionData[i] = MaterialFunctionAssignment.Substrate;
-                    isVariable = false;
+                    isMembrane = false;
                 }
 
                 // Finish layers of 0.8 mm or more keep their exact thickness. Every other layer is
                 // rounded to 0.1 mm and then checked. A layer at 0.74 rounds to 0.7, is under 0.8
                 // and becomes a 0 mm membrane. A membrane at 0.04 rounds to 0.0 and stays a
                 // membrane of 0, while one at 0.06 rounds to 0.1 and is zeroed.
-                if (isMeasurable && widthData[i] >= 0.8) {
+                if (isFinish && widthData[i] >= 0.8) {
 
                 } else {
                     widthData[i] = Math.Round(widthData[i], 1);
-                    if ((isVariable && Math.Abs(widthData[i]) > 0) || // removes only promile error
-                        (!isVariable && Math.Abs(widthData[i]) < 0.8)) {
+                    if ((isMembrane && Math.Abs(widthData[i]) > 0) || // removes only promile error
+                        (!isMembrane && Math.Abs(widthData[i]) < 0.8)) {
                         Logger.Warning($"{(functionData[i] != MaterialFunctionAssignment.Membrane ? "Nonm" : "M")}embrane" +
                             $" layer {i} ({widthData[i]} mm) is to thin, " +
                             $"changing thickness to 0 and function to membrane.");

@@ -24,15 +24,15 @@ namespace PluginRevit
             if (rfa.id != null)
             {
                 Logger.Info("FAMILY INSERT");
-                var file_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VALRITRA BIM Plugin/families");
+                var familiesFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VALRITRA BIM Plugin/families");
                 
                 // For example, a value "k1" resolves to the families folder plus "k1.rfa".
-                string new_path = Path.Combine(file_path, (string)rfa["secret"] + ".rfa");
-                Logger.Info(new_path);
+                string familyPath = Path.Combine(familiesFolder, (string)rfa["secret"] + ".rfa");
+                Logger.Info(familyPath);
                 try
                 {
                     // A failed insert, or any exception here, returns false.
-                    return this.InsertFamily(document, name, new_path, rfa["params"]);
+                    return this.InsertFamily(document, name, familyPath, rfa["params"]);
                 }
                 catch (Exception e)
                 {

@@ -46,8 +46,7 @@ namespace PluginRevit
 										{"Structure", MaterialFunctionAssignment.Structure},
 										{"Substrate", MaterialFunctionAssignment.Substrate}
 			};
-			bool stat = map.TryGetValue(stringValue, out function);
-			return stat;
+			return map.TryGetValue(stringValue, out function);
 		}
 
 		private static bool EncodeMaterialFunction(MaterialFunctionAssignment function, out
@@ -64,8 +63,7 @@ namespace PluginRevit
 										{MaterialFunctionAssignment.Structure, "Structure"},
 										{MaterialFunctionAssignment.Substrate, "Substrate"}
 			};
-			bool stat = map.TryGetValue(function, out stringValue);
-			return stat;
+			return map.TryGetValue(function, out stringValue);
 		}
 
 		/// <summary>
@@ -120,10 +118,10 @@ namespace PluginRevit
 			foreach (dynamic material in materials)
 			{
 				// "getexisting" asks the material manager to reuse a matching material.
-				dynamic retdata = new Newtonsoft.Json.Linq.JObject();
-				retdata["action"] = "getexisting";
+				dynamic options = new Newtonsoft.Json.Linq.JObject();
+				options["action"] = "getexisting";
 				ElementId matId = new ElementId(materialManager.Insert(material,
-				retdata).id);
+				options).id);
 				CompoundStructureLayer cslayer = new
 				CompoundStructureLayer(Utils.ConvertMmToFeet(thicknesses[iter]),
 				materialFunctions[iter++], matId);
@@ -142,10 +140,10 @@ namespace PluginRevit
 			cs.SetNumberOfShellLayers(ShellLayerType.Exterior, layersAboveWrap);
 			cs.SetNumberOfShellLayers(ShellLayerType.Interior, layersBelowWrap);
 			IDictionary<int, CompoundStructureError> errors;
-			IDictionary<int, int> heights;
+			IDictionary<int, int> twoLayerErrors;
 			// Validation only logs problems. The structure is applied below even when errors are
 			// reported.
-			cs.IsValid(document, out errors, out heights);
+			cs.IsValid(document, out errors, out twoLayerErrors);
 			foreach (var errorPair in errors)
 			{
 				Logger.Error($"Layer {errorPair.Key} error {Enum.GetName(typeof(CompoundStructureError), errorPair.Value)}");
@@ -164,10 +162,10 @@ namespace PluginRevit
 			int iter = 0;
 			foreach (dynamic material in materials)
 			{
-				dynamic retdata = new Newtonsoft.Json.Linq.JObject();
-				retdata["action"] = "getexisting";
+				dynamic options = new Newtonsoft.Json.Linq.JObject();
+				options["action"] = "getexisting";
 				ElementId matId = new ElementId(materialManager.Insert(material,
-				retdata).id);
+				options).id);
 				CompoundStructureLayer cslayer = new
 				CompoundStructureLayer(Utils.ConvertMmToFeet(thicknesses[iter]),
 				materialFunctions[iter++], matId);
@@ -181,8 +179,8 @@ namespace PluginRevit
 			// Layer 0 is always marked as taking part in wrapping for ceiling build-ups.
 			cs.SetParticipatesInWrapping(0, true);
 			IDictionary<int, CompoundStructureError> errors;
-			IDictionary<int, int> heights;
-			cs.IsValid(document, out errors, out heights);
+			IDictionary<int, int> twoLayerErrors;
+			cs.IsValid(document, out errors, out twoLayerErrors);
 			foreach (var errorPair in errors)
 			{
 				Logger.Error($"Layer {errorPair.Key} error {Enum.GetName(typeof(CompoundStructureError), errorPair.Value)}");

@@ -85,7 +85,7 @@ namespace PluginRevit
         public WallType FillCSforWallType(WallType element,
             List<object> materials, List<double> thicknesses,
             List<MaterialFunctionAssignment> materialFunctions,
-            EndCapCondition endCap, OpeningWrappingCondition wrappingAtEnds,
+            EndCapCondition endCap, OpeningWrappingCondition openingWrapping,
             int layersAboveWrap, int layersBelowWrap, int structuralLayerIndex)
         {
             Logger.Info("New wallType created named " + element.Name);
@@ -114,7 +114,7 @@ namespace PluginRevit
             // End caps and opening wrapping exist only on walls, which is why the floor version
             // has no such step.
             cs.EndCap = endCap;
-            cs.OpeningWrapping = wrappingAtEnds;
+            cs.OpeningWrapping = openingWrapping;
             Logger.Info("Layers Above Wrap " + layersAboveWrap);
             Logger.Info("Layers Below Wrap " + layersBelowWrap);
             cs.SetNumberOfShellLayers(ShellLayerType.Exterior, layersAboveWrap);

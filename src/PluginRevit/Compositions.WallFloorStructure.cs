@@ -29,11 +29,11 @@ namespace PluginRevit
 
             int counter = 0;
             foreach(dynamic item in materials) {
-                JObject j = new JObject();
-                j["action"] = "getexisting";
-                int ins = ((UserCommandResult)materialManager.Insert(item, j)).id;
-                CompoundStructureLayer l = new CompoundStructureLayer(Utils.ConvertMmToFeet(thicknesses[counter++]), materialFunctions[counter - 1], new ElementId(ins));
-                compoundLayers.Add(l);
+                JObject options = new JObject();
+                options["action"] = "getexisting";
+                int materialId = materialManager.Insert(item, options).id;
+                CompoundStructureLayer layer = new CompoundStructureLayer(Utils.ConvertMmToFeet(thicknesses[counter++]), materialFunctions[counter - 1], new ElementId(materialId));
+                compoundLayers.Add(layer);
             }
 
             // The layers are replaced before the indices are set, because the structural and
@@ -53,8 +53,8 @@ namespace PluginRevit
             cs.SetParticipatesInWrapping(0, true);
 
             IDictionary<int, CompoundStructureError> iLayerWithErrors = null;
-            IDictionary<int, int> iLayerWithWarnings = null;
-            cs.IsValid(document, out iLayerWithErrors, out iLayerWithWarnings);
+            IDictionary<int, int> twoLayerErrors = null;
+            cs.IsValid(document, out iLayerWithErrors, out twoLayerErrors);
 
             // Validation errors are only logged. The structure is applied to the type even when it
             // is invalid.
@@ -63,7 +63,7 @@ namespace PluginRevit
             }
             Logger.Error(JsonConvert.SerializeObject(iLayerWithErrors));
 
-            (element as HostObjAttributes).SetCompoundStructure(cs);
+            element.SetCompoundStructure(cs);
             return element;
         }
 
@@ -71,7 +71,7 @@ namespace PluginRevit
         /// This follows the same layer rules as the floor version, and also sets end cap and
         /// opening wrapping. It has no variable layer.
         /// </summary>
-        public WallType FillCSforWallType(WallType element, List<object> materials, List<double> thicknesses, List<MaterialFunctionAssignment> materialFunctions, EndCapCondition endCap, OpeningWrappingCondition wrappingAtEnds, int layersAboveWrap, int layersBelowWrap, int structuralLayerIndex) {
+        public WallType FillCSforWallType(WallType element, List<object> materials, List<double> thicknesses, List<MaterialFunctionAssignment> materialFunctions, EndCapCondition endCap, OpeningWrappingCondition openingWrapping, int layersAboveWrap, int layersBelowWrap, int structuralLayerIndex) {
             Logger.Info("New wallType created named " + element.Name);
 
             CompoundStructure cs = element.GetCompoundStructure();
@@ -80,17 +80,17 @@ namespace PluginRevit
 
             int counter = 0;
             foreach (dynamic item in materials) {
-                JObject j = new JObject();
-                j["action"] = "getexisting";
-                int ins = ((UserCommandResult)materialManager.Insert(item, j)).id;
-                CompoundStructureLayer l = new CompoundStructureLayer(Utils.ConvertMmToFeet(thicknesses[counter++]), materialFunctions[counter - 1], new ElementId(ins));
-                compoundLayers.Add(l);
+                JObject options = new JObject();
+                options["action"] = "getexisting";
+                int materialId = materialManager.Insert(item, options).id;
+                CompoundStructureLayer layer = new CompoundStructureLayer(Utils.ConvertMmToFeet(thicknesses[counter++]), materialFunctions[counter - 1], new ElementId(materialId));
+                compoundLayers.Add(layer);
             }
 
             cs.SetLayers(compoundLayers);
             if (structuralLayerIndex >= 0) cs.StructuralMaterialIndex = structuralLayerIndex;
             cs.EndCap = endCap;
-            cs.OpeningWrapping = wrappingAtEnds;
+            cs.OpeningWrapping = openingWrapping;
 
             Logger.Info("Layers Above Wrap " + layersAboveWrap.ToString());
             Logger.Info("Layers Below Wrap " + layersBelowWrap.ToString());
@@ -100,8 +100,8 @@ namespace PluginRevit
             cs.SetParticipatesInWrapping(0, true);
 
             IDictionary<int, CompoundStructureError> iLayerWithErrors = null;
-            IDictionary<int, int> iLayerWithWarnings = null;
-            cs.IsValid(document, out iLayerWithErrors, out iLayerWithWarnings);
+            IDictionary<int, int> twoLayerErrors = null;
+            cs.IsValid(document, out iLayerWithErrors, out twoLayerErrors);
 
             // Validation errors are only logged. The structure is applied to the type even when it
             // is invalid.
@@ -109,7 +109,7 @@ namespace PluginRevit
                 Logger.Error(String.Format("Layer {0} error {1}", item.Key, Enum.GetName(typeof(CompoundStructureError), item.Value)));
             }
 
-            (element as HostObjAttributes).SetCompoundStructure(cs);
+            element.SetCompoundStructure(cs);
             return element;
         }
 
@@ -230,11 +230,11 @@ namespace PluginRevit
         Material GetMaterial(String name) {
             FilteredElementCollector materialCollector = new FilteredElementCollector(uiDocument.Document);
             materialCollector.WherePasses(new ElementCategoryFilter(BuiltInCategory.OST_Materials));
-            var ma = materialCollector.Where(element => element.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-            if (ma.Count() == 0) {
+            var matches = materialCollector.Where(element => element.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            if (matches.Count() == 0) {
                 return null;
             }
-            return ma.First() as Material;
+            return matches.First() as Material;
         }
 
         /// <summary>
@@ -266,33 +266,33 @@ namespace PluginRevit
             Element returned = null;
             int best = -1; //суффикс
 
-            int e;
+            int suffix;
             String matchTail = "";
             // The name is escaped so regex characters in it are matched literally. Group 2 holds
             // the suffix digits, for example "Brick (3)" gives "3".
-            Regex a = new Regex(@"^" + Regex.Escape(name) + @"( \((\d*)\))?$");
+            Regex regex = new Regex(@"^" + Regex.Escape(name) + @"( \((\d*)\))?$");
             Logger.Info("getting by name and valritra id - " + name + " | " + id.ToString());
             Logger.Info(name);
             foreach (HostObjAttributes wt in new FilteredElementCollector(doc).OfClass(t))
                 try {
-                    Match b = a.Match(wt.Name);
-                    if (b.Success && GetProjectParameter(wt, "VALRITRA_ID").AsInteger() == id) {
+                    Match match = regex.Match(wt.Name);
+                    if (match.Success && GetProjectParameter(wt, "VALRITRA_ID").AsInteger() == id) {
 
-                        Logger.Info("EXISTING FOUND: " + wt.Name + " | " + b.Groups[2].Value.ToString());
-                        matchTail = b.Groups[2].Value.ToString();
+                        Logger.Info("EXISTING FOUND: " + wt.Name + " | " + match.Groups[2].Value);
+                        matchTail = match.Groups[2].Value;
                         if (matchTail == "") {
-                            e = 0;
+                            suffix = 0;
                             if (wt.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) {
                                 return wt;
                             }
                         }
-                        e = int.Parse(matchTail);
+                        suffix = int.Parse(matchTail);
 
                         // best starts at -1 as "nothing found yet", so the first match always
                         // replaces it. After that, a lower suffix wins, so "Brick (2)" beats
                         // "Brick (5)".
-                        if (e < best || best == -1) {
-                            best = e;
+                        if (suffix < best || best == -1) {
+                            best = suffix;
                             returned = wt;
                         }
                     }

@@ -43,9 +43,9 @@ namespace PluginRevit
         public Autodesk.Revit.DB.Material GetByName(String name, Document doc = null) {
             if (doc == null) doc = document;
             // Matching ignores case, so "brick" counts as taken when "Brick" exists.
-            var GetAllMaterials = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Materials).Where(element => element.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-            if (GetAllMaterials.Count() == 0) return null;
-            return GetAllMaterials.First() as Material;
+            var matches = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Materials).Where(element => element.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            if (matches.Count() == 0) return null;
+            return matches.First() as Material;
         }
         public String GetUniqueName(string name, Document doc = null, int maxTries = 50)
         {
@@ -71,9 +71,9 @@ namespace PluginRevit
                 else tmpName = name + " (" + i + ")";
                 // Stops at the first missing suffix: with "Brick" and "Brick (1)" present but no
                 // "Brick (2)", only those two are checked before null is returned.
-                var GetAllMaterials = collector.Where(element => element.Name.Equals(tmpName, StringComparison.OrdinalIgnoreCase));
-                if (GetAllMaterials.Count() == 0) return null;
-                Autodesk.Revit.DB.Material material = GetAllMaterials.First() as Material;
+                var matches = collector.Where(element => element.Name.Equals(tmpName, StringComparison.OrdinalIgnoreCase));
+                if (matches.Count() == 0) return null;
+                Autodesk.Revit.DB.Material material = matches.First() as Material;
                 try {
                     // A material without an integer VALRITRA_ID is skipped rather than failing,
                     // and the search moves to the next numbered name.
@@ -136,8 +136,7 @@ namespace PluginRevit
             try
             {
                 ThermalAsset thermalAsset = new ThermalAsset(tmpName, type);
-                PropertySetElement elem = PropertySetElement.Create(doc, thermalAsset);
-                return elem;
+                return PropertySetElement.Create(doc, thermalAsset);
             }
             catch { }
             return null;
@@ -158,8 +157,7 @@ namespace PluginRevit
             try
             {
                 StructuralAsset structuralAsset = new StructuralAsset(tmpName, type);
-                PropertySetElement elem = PropertySetElement.Create(doc, structuralAsset);
-                return elem;
+                return PropertySetElement.Create(doc, structuralAsset);
             }
             catch { }
             return null;

@@ -27,7 +27,7 @@ namespace PluginRevit
                 FillPattern fillPattern = null;
 
                 // A "cut" pattern is always created as Drafting, even when the data says model.
-                if (((dynamic)pattern.revit_data).type == "model" && patType != "cut")
+                if (pattern.revit_data.type == "model" && patType != "cut")
                 {
                     fillPattern = new FillPattern((string)pattern.nazev, FillPatternTarget.Model, orientation);
                 }
@@ -36,7 +36,7 @@ namespace PluginRevit
                     fillPattern = new FillPattern((string)pattern.nazev, FillPatternTarget.Drafting, orientation);
                 }
 
-                var list = new List<FillGrid>();
+                var grids = new List<FillGrid>();
                 string units = (string)pattern.revit_data.units;
 
                 // Missing or empty units fall back to millimetres.
@@ -50,18 +50,18 @@ namespace PluginRevit
 
                 foreach (var set in pattern.revit_data.grids)
                 {
-                    FillGrid item = new FillGrid();
-                    item.Origin = new UV(
+                    FillGrid grid = new FillGrid();
+                    grid.Origin = new UV(
                         ApiBridge.ConvertToInternalUnits((double)set.originX, units), 
                         ApiBridge.ConvertToInternalUnits((double)set.originY, units)
                     );
 
-                    item.Offset = ApiBridge.ConvertToInternalUnits((double)set.offsetY, units);
+                    grid.Offset = ApiBridge.ConvertToInternalUnits((double)set.offsetY, units);
                     // Degrees to radians, e.g. 45 becomes about 0.785.
-                    item.Angle = ((double)set.angle * Math.PI) / 180.0;
-                    item.Shift = ApiBridge.ConvertToInternalUnits((double)set.offsetX, units);
+                    grid.Angle = ((double)set.angle * Math.PI) / 180.0;
+                    grid.Shift = ApiBridge.ConvertToInternalUnits((double)set.offsetX, units);
 
-                    var list2 = new List<double>();
+                    var segments = new List<double>();
 
                     if (set.segments != null && set.segments.Count > 0)
                     {
@@ -79,19 +79,19 @@ namespace PluginRevit
                             set.segments.Add(0);
                         }
 
-                        foreach (double num5 in set.segments)
+                        foreach (double segment in set.segments)
                         {
                             // The sign only marked gaps; lengths are stored as absolute values in
                             // internal units.
-                            list2.Add(ApiBridge.ConvertToInternalUnits(Math.Abs(num5), units));
+                            segments.Add(ApiBridge.ConvertToInternalUnits(Math.Abs(segment), units));
                         }
                     }
 
-                    item.SetSegments(list2);
-                    list.Add(item);
+                    grid.SetSegments(segments);
+                    grids.Add(grid);
                 }
 
-                fillPattern.SetFillGrids(list);
+                fillPattern.SetFillGrids(grids);
                 fpe = FillPatternElement.Create(doc, fillPattern);
             }
 

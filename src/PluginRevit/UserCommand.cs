@@ -335,11 +335,11 @@ namespace PluginRevit
             foreach (Parameter parameterItem in familySymbolItem.Parameters)
             {
                 string paramName = parameterItem.Definition.Name;
-                string paramId1 = parameterItem.Id.ToString();
+                string paramId = parameterItem.Id.ToString();
                 // Get input param data
                 foreach (var item in parameters)
                 {
-                    if ((item["value"] != null && item["type"] == "id" && paramId1 == (string)item["label"])
+                    if ((item["value"] != null && item["type"] == "id" && paramId == (string)item["label"])
                         || (item["type"] == "name" && paramName == (string)item["label"])
                         || (item["type"] == "material" && paramName == (string)item["label"]))
 

@@ -41,9 +41,8 @@ namespace PluginRevit.test.utils
             }
             catch (Exception)
             {
-                ETestStatus exceptionStatus = ETestStatus.FAIL;
                 status = ETestStatus.FAIL;
-                return exceptionStatus;
+                return status;
             }
         }
     }

@@ -176,8 +176,8 @@ namespace PluginRevit.test.utils
             {
                 name = typeof(ElType).Name;
             }
-            int wallCount = FakeUserActions.SelectAllOfType<ElType>(uiDocument, true);
-            openedDocumentInfo.addDocumentItem(name, wallCount);
+            int count = FakeUserActions.SelectAllOfType<ElType>(uiDocument, true);
+            openedDocumentInfo.addDocumentItem(name, count);
         }
 
         /// <summary>
