@@ -84,19 +84,19 @@ namespace PluginRevit
 
                         if (options != null && options.action != null)
                         {
-                            string actionHere = (string)options.action;
+                            string action = (string)options.action;
 
-                            Logger.Info("Action is coming: " + actionHere);
+                            Logger.Info("Action is coming: " + action);
 
-                            if (actionHere == "createUniqueName")
+                            if (action == "createUniqueName")
                             {
                                 existingElement = CreateUniqueNamed(neededElementType, name, null);
                             }
-                            else if (actionHere == "overwrite")
+                            else if (action == "overwrite")
                             {
                                 // overwrite the existing composition
                             }
-                            else if (actionHere == "getexisting")
+                            else if (action == "getexisting")
                             {
                                 // get existing and dont do anything
                                 response.id = existingElement.Id.IntegerValue;

@@ -114,27 +114,27 @@ namespace PluginRevit
             Logger.Info("New roofType created named " + element.Name);
 
             CompoundStructure cs = element.GetCompoundStructure();
-            List<CompoundStructureLayer> cl = new List<CompoundStructureLayer>();
+            List<CompoundStructureLayer> layers = new List<CompoundStructureLayer>();
             int i = 0;
             foreach (dynamic material in materials)
             {
-                JObject jmsrc = new JObject();
-                jmsrc["action"] = "getexisting";
+                JObject parameters = new JObject();
+                parameters["action"] = "getexisting";
 
                 // Each material is resolved through materialManager with action "getexisting", and
                 // the returned id becomes the layer material.
-                int matEid = ((ActionResponse)this.materialManager.Insert(material, jmsrc)).id;
+                int matEid = ((ActionResponse)this.materialManager.Insert(material, parameters)).id;
                 // C# evaluates arguments left to right, so thicknesses[i] and materialFunctions[i]
                 // read the same index before i advances. Both lists must have at least as many
                 // entries as materials, or indexing throws.
-                var newRow = new CompoundStructureLayer(Utils.ConvertMmToFeet(thicknesses[i]), materialFunctions[i++], new ElementId(matEid));
-                cl.Add(newRow);
+                var newLayer = new CompoundStructureLayer(Utils.ConvertMmToFeet(thicknesses[i]), materialFunctions[i++], new ElementId(matEid));
+                layers.Add(newLayer);
             }
 
 
             // Layers must be set first, because the variable-layer index and the shell counts
             // below are applied against this new layer list.
-            cs.SetLayers(cl);
+            cs.SetLayers(layers);
             // A negative index leaves the variable layer unset.
             if (variableLayerIndex >= 0)
             {
@@ -145,8 +145,8 @@ namespace PluginRevit
             Logger.Info("Layers Above Wrap " + layersAboveWrap);
             Logger.Info("Layers Below Wrap " + layersBelowWrap);
 
-            ((CompoundStructure)cs).SetNumberOfShellLayers(ShellLayerType.Exterior, (int)layersAboveWrap);
-            ((CompoundStructure)cs).SetNumberOfShellLayers(ShellLayerType.Interior, (int)layersBelowWrap);
+            cs.SetNumberOfShellLayers(ShellLayerType.Exterior, layersAboveWrap);
+            cs.SetNumberOfShellLayers(ShellLayerType.Interior, layersBelowWrap);
 
             IDictionary<int, CompoundStructureError> invalidLayers;
             IDictionary<int, int> splittingLayers;
@@ -158,7 +158,7 @@ namespace PluginRevit
                 Logger.Error($"Layer {entry.Key} error {Enum.GetName(typeof(CompoundStructureError), entry.Value)}");
             }
 
-            ((HostObjAttributes)element).SetCompoundStructure(cs);
+            element.SetCompoundStructure(cs);
             return element;
         }
 
@@ -172,27 +172,27 @@ namespace PluginRevit
             Logger.Info("New ceilingType created named " + element.Name);
 
             CompoundStructure cs = element.GetCompoundStructure();
-            List<CompoundStructureLayer> cl = new List<CompoundStructureLayer>();
+            List<CompoundStructureLayer> layers = new List<CompoundStructureLayer>();
             int i = 0;
             foreach (dynamic material in materials)
             {
-                JObject jmsrc = new JObject();
-                jmsrc["action"] = "getexisting";
+                JObject parameters = new JObject();
+                parameters["action"] = "getexisting";
 
-                int matEid = ((ActionResponse)this.materialManager.Insert(material, jmsrc)).id;
-                var newRow = new CompoundStructureLayer(Utils.ConvertMmToFeet(thicknesses[i]), materialFunctions[i++], new ElementId(matEid));
-                cl.Add(newRow);
+                int matEid = ((ActionResponse)this.materialManager.Insert(material, parameters)).id;
+                var newLayer = new CompoundStructureLayer(Utils.ConvertMmToFeet(thicknesses[i]), materialFunctions[i++], new ElementId(matEid));
+                layers.Add(newLayer);
             }
 
 
-            cs.SetLayers(cl);
+            cs.SetLayers(layers);
 
             Logger.Info("Layers Above Wrap " + layersAboveWrap);
             Logger.Info("Layers Below Wrap " + layersBelowWrap);
 
-            ((CompoundStructure)cs).SetNumberOfShellLayers(ShellLayerType.Exterior, (int)layersAboveWrap);
-            ((CompoundStructure)cs).SetNumberOfShellLayers(ShellLayerType.Interior, (int)layersBelowWrap);
-            ((CompoundStructure)cs).SetParticipatesInWrapping(0, true);
+            cs.SetNumberOfShellLayers(ShellLayerType.Exterior, layersAboveWrap);
+            cs.SetNumberOfShellLayers(ShellLayerType.Interior, layersBelowWrap);
+            cs.SetParticipatesInWrapping(0, true);
 
             IDictionary<int, CompoundStructureError> invalidLayers;
             IDictionary<int, int> splittingLayers;
@@ -202,7 +202,7 @@ namespace PluginRevit
                 Logger.Error($"Layer {entry.Key} error {Enum.GetName(typeof(CompoundStructureError), entry.Value)}");
             }
 
-            ((HostObjAttributes)element).SetCompoundStructure(cs);
+            element.SetCompoundStructure(cs);
             return element;
         }
 

@@ -144,13 +144,13 @@ namespace PluginRevit
             Element sample = null;
             // Takes the first copyable type with a compound structure from the sample model,
             // whatever its name. The layers are replaced later.
-            foreach (var w in new FilteredElementCollector(sampleDoc).OfClass(t))
+            foreach (var element in new FilteredElementCollector(sampleDoc).OfClass(t))
             {
-                var w2 = (HostObjAttributes)w;
-                if (w2.CanBeCopied && w2.GetCompoundStructure() != null)
+                var hostType = (HostObjAttributes)element;
+                if (hostType.CanBeCopied && hostType.GetCompoundStructure() != null)
                 {
-                    sample = w2;
-                    foundNames.Add(w2.Name);
+                    sample = hostType;
+                    foundNames.Add(hostType.Name);
                     break;
                 }
             }
@@ -173,9 +173,9 @@ namespace PluginRevit
             {
                 copied = ElementTransformUtils.CopyElements(sampleDoc, ids, doc, null, null);
             }
-            catch (Exception exceptionSample)
+            catch (Exception ex)
             {
-                Logger.Error($"CopyElements {exceptionSample.Message}");
+                Logger.Error($"CopyElements {ex.Message}");
                 return null;
             }
             // Exactly one id is expected because exactly one element was sent.
@@ -206,16 +206,16 @@ namespace PluginRevit
         {
             var walls = new FilteredElementCollector(document).OfClass(typeof(WallType));
             var names = new List<string>();
-            foreach (var w in walls)
+            foreach (var wallType in walls)
             {
-                var w2 = ((WallType)w).Name;
-                names.Add(w2);
-                Logger.Info(w2);
+                var name = ((WallType)wallType).Name;
+                names.Add(name);
+                Logger.Info(name);
             }
-            var names2 = names.ConvertAll(r => r.ToString());
+            var sortedNames = names.ConvertAll(r => r.ToString());
             // Sorted so the dump reads alphabetically regardless of collector order.
-            names2.Sort();
-            Logger.Info("WallTypes:\r\n" + string.Join("\r\n", names2));
+            sortedNames.Sort();
+            Logger.Info("WallTypes:\r\n" + string.Join("\r\n", sortedNames));
             return Result.Succeeded;
         }
 
@@ -258,10 +258,10 @@ namespace PluginRevit
 
         private Material GetMaterial(string name)
         {
-            FilteredElementCollector M = new FilteredElementCollector(uiDocument.Document);
-            M.WherePasses(new ElementCategoryFilter(BuiltInCategory.OST_Materials));
+            FilteredElementCollector materialCollector = new FilteredElementCollector(uiDocument.Document);
+            materialCollector.WherePasses(new ElementCategoryFilter(BuiltInCategory.OST_Materials));
             IEnumerable<Element> query =
-              from element in M
+              from element in materialCollector
               where element.Name.Equals(name, StringComparison.OrdinalIgnoreCase)
               select element;
             // The name match ignores case and the first match is taken. Null is returned when
@@ -280,10 +280,10 @@ namespace PluginRevit
             var foundNames = new List<string>();
             // The cast requires t to be a HostObjAttributes type such as WallType or FloorType, or
             // it throws.
-            foreach (var w in new FilteredElementCollector(doc).OfClass(t))
+            foreach (var element in new FilteredElementCollector(doc).OfClass(t))
             {
-                var w2 = (HostObjAttributes)w;
-                foundNames.Add(w2.Name);
+                var hostType = (HostObjAttributes)element;
+                foundNames.Add(hostType.Name);
             }
             string finalName = name;
 
@@ -305,43 +305,43 @@ namespace PluginRevit
             Autodesk.Revit.DB.Element wallType = null;
             var minValue = -1;
 
-            var wallname = "";
+            var suffix = "";
 
             // Matches the name exactly or the name plus a " (n)" suffix; Escape keeps characters
             // such as "(" or "." in the name literal.
             Regex regex = new Regex("^" + Regex.Escape(name) + @"( \((\d*)\))?$");
             Logger.Info("getting by name and valritra id - " + name + " | " + id);
             Logger.Info(name);
-            foreach (var w in new FilteredElementCollector(doc).OfClass(t))
+            foreach (var element in new FilteredElementCollector(doc).OfClass(t))
             {
                 try
                 {
-                    var w2 = (Autodesk.Revit.DB.HostObjAttributes)w;
-                    var m = regex.Match(w2.Name);
-                    var paramID = GetProjectParameter(w2, "VALRITRA_ID").AsInteger();
-                    Logger.Info(w2.Name + " | " + m.Success + " | " + paramID + "(" + (paramID == id) + ")");
+                    var hostType = (Autodesk.Revit.DB.HostObjAttributes)element;
+                    var m = regex.Match(hostType.Name);
+                    var paramID = GetProjectParameter(hostType, "VALRITRA_ID").AsInteger();
+                    Logger.Info(hostType.Name + " | " + m.Success + " | " + paramID + "(" + (paramID == id) + ")");
                     if (m.Success)
                     {
                         if(paramID == id)
                         {
-                            Logger.Info("EXISTING FOUND: " + w2.Name + " | " + m.Groups[2]);
-                            wallname = m.Groups[2].Value.ToString();
-                            if(wallname == "")
+                            Logger.Info("EXISTING FOUND: " + hostType.Name + " | " + m.Groups[2]);
+                            suffix = m.Groups[2].Value;
+                            if(suffix == "")
                             {
                                 // An unsuffixed name with a matching id is returned at once, ahead
                                 // of any suffixed copy.
-                                if (w2.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+                                if (hostType.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    return w2;
+                                    return hostType;
                                 }
                             }
                             // Among matches carrying the requested VALRITRA_ID, the lowest suffix
                             // wins: "Wall (5)" and "Wall (3)" give "Wall (3)". An empty suffix, as
                             // in "Wall ()", fails to parse and the element is skipped.
-                            var n2 = Int32.Parse(wallname);
-                            if(n2 < minValue || minValue == -1)
+                            var suffixNumber = Int32.Parse(suffix);
+                            if(suffixNumber < minValue || minValue == -1)
                             {
-                                minValue = n2; wallType = w2;
+                                minValue = suffixNumber; wallType = hostType;
                             }
                         }
 

@@ -31,7 +31,7 @@ namespace PluginRevit
             this.pipeId = pipeId;
             // Message mode with unlimited instances: each Write is one message, and the reader
             // uses IsMessageComplete to reassemble it.
-            this.namedPipe = new NamedPipeServerStream(pipeId, PipeDirection.InOut, -1, PipeTransmissionMode.Message, PipeOptions.WriteThrough, BUFFER_SIZE, BUFFER_SIZE);
+            this.namedPipe = new NamedPipeServerStream(pipeId, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message, PipeOptions.WriteThrough, BUFFER_SIZE, BUFFER_SIZE);
             return true;
         }
 
@@ -150,7 +150,7 @@ namespace PluginRevit
 
         public bool RecieveMessageFromPipe(ref String message)
         {
-            bool error = false;
+            bool clientDown = false;
             // False after a dummy connect from the watcher or the timeout.
             if (!validConnection)
             {
@@ -159,16 +159,16 @@ namespace PluginRevit
             try
             {
                 int MESSAGE_SIZE = 1024;
-                var foo = new byte[MESSAGE_SIZE];
+                var messageBytes = new byte[MESSAGE_SIZE];
                 byte[] allBytes = new byte[0];
                 // Reads 1024-byte chunks until IsMessageComplete. Short reads are trimmed so no
                 // stale bytes get appended.
                 do
                 {
-                    var readed = this.namedPipe.Read(foo, 0, MESSAGE_SIZE);
-                    if (readed < MESSAGE_SIZE)
-                        foo = foo.Take(readed).ToArray();
-                    allBytes = allBytes.Concat(foo).ToArray();
+                    var bytesReceived = this.namedPipe.Read(messageBytes, 0, MESSAGE_SIZE);
+                    if (bytesReceived < MESSAGE_SIZE)
+                        messageBytes = messageBytes.Take(bytesReceived).ToArray();
+                    allBytes = allBytes.Concat(messageBytes).ToArray();
                     if (!this.namedPipe.IsMessageComplete)
                     {
                         // An incomplete message is only waited on while the helper is alive.
@@ -177,23 +177,23 @@ namespace PluginRevit
                         {
                             continue;
                         }
-                        error = true;
+                        clientDown = true;
                     }
                     break;
                 } while (true);
-                message = Encoding.UTF8.GetString(allBytes.ToArray());
+                message = Encoding.UTF8.GetString(allBytes);
                 if (string.IsNullOrEmpty(message))
                 {
                     return false;
                 }
                 Console.WriteLine(string.Format("{0}: Received: {1}.", PipeId, message));
             }
-            catch (Exception error20)
+            catch (Exception ex)
             {
-                Console.WriteLine("AsyncReceive ERROR: {0}", error20.Message);
+                Console.WriteLine("AsyncReceive ERROR: {0}", ex.Message);
                 return false;
             }
-            if (error)
+            if (clientDown)
             {
                 Logger.Info("client down");
                 return false;

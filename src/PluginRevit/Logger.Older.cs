@@ -35,13 +35,13 @@ namespace PluginRevit
                     process.DestroyPipe();
                 }
 
-                string MyPath = Assembly.GetExecutingAssembly().Location;
+                string libLocation = Assembly.GetExecutingAssembly().Location;
                 // Strips the file name so the helper executable is looked up beside this assembly.
-                MyPath = MyPath.Substring(0, MyPath.LastIndexOf("\\"));
+                libLocation = libLocation.Substring(0, libLocation.LastIndexOf("\\"));
 
                 process = new ProcessHost();
 
-                process.Start("DebugLogger.pipe", MyPath + "\\ConsoleDebugger", "");
+                process.Start("DebugLogger.pipe", libLocation + "\\ConsoleDebugger", "");
             }
         }
 

@@ -39,10 +39,10 @@ namespace PluginRevit
 
             version = uiApp.ControlledApplication.VersionNumber;
 
-            string MyPath = Assembly.GetExecutingAssembly().Location;
+            string dllLocation = Assembly.GetExecutingAssembly().Location;
             // Cuts at the last dot, so for "X.dll" the Configs and Res folders are looked up under
             // "X/".
-            string root = MyPath.Substring(0, MyPath.LastIndexOf("."));
+            string root = dllLocation.Substring(0, dllLocation.LastIndexOf("."));
             string configDir = root + "/Configs";
             string resDir = root + "/Res";
 
@@ -118,7 +118,7 @@ namespace PluginRevit
                     }
 
                     // The button runs the class named by action from this same assembly.
-                    PushButtonData btnRevit = new PushButtonData(configButton["name"], configButton["text"], MyPath, configButton["action"]);
+                    PushButtonData btnRevit = new PushButtonData(configButton["name"], configButton["text"], dllLocation, configButton["action"]);
 
                     if (configButton.ContainsKey("tooltip"))
                     {
@@ -201,8 +201,8 @@ namespace PluginRevit
         /// </summary>
         private Dictionary<string, List<Dictionary<string, string>>> ParseConfigFile(string path)
         {
-            Regex ENTRY_PATTERN = new Regex(@"^\s*\[(.*)\]\s*$");
-            Regex ENTRY_ITEM = new Regex(@"^([^=]*)=(.*)");
+            Regex entryPattern = new Regex(@"^\s*\[(.*)\]\s*$");
+            Regex entryItemPattern = new Regex(@"^([^=]*)=(.*)");
             string line;
             // Lines before the first header go to "global", which is never in config and so is
             // dropped.
@@ -216,7 +216,7 @@ namespace PluginRevit
                     while (sr.Peek() >= 0)
                     {
                         line = sr.ReadLine();
-                        Match entry = ENTRY_PATTERN.Match(line);
+                        Match entry = entryPattern.Match(line);
                         if (entry.Success)
                         {
                             // The finished section is stored only when a header follows or the
@@ -225,7 +225,7 @@ namespace PluginRevit
                             {
                                 config[currentEntry].Add(currentEntryItem);
                             }
-                            currentEntry = entry.Groups[1].Value.ToString().Trim();
+                            currentEntry = entry.Groups[1].Value.Trim();
                             currentEntryItem = new Dictionary<string, string>();
                             if (!config.ContainsKey(currentEntry))
                             {
@@ -234,12 +234,12 @@ namespace PluginRevit
                         }
                         else
                         {
-                            entry = ENTRY_ITEM.Match(line);
+                            entry = entryItemPattern.Match(line);
                             if (entry.Success)
                             {
                                 // The key ends at the first "=": "a=b=c" gives key "a". Literal
                                 // "\n" becomes a newline.
-                                currentEntryItem[entry.Groups[1].Value.ToString().Trim()] = entry.Groups[2].Value.ToString().Trim().Replace("\\n", "\n");
+                                currentEntryItem[entry.Groups[1].Value.Trim()] = entry.Groups[2].Value.Trim().Replace("\\n", "\n");
                             }
                         }
                     }

@@ -42,18 +42,18 @@ namespace PluginRevit
             if (!allLoaded)
             {
                 var collector = new FilteredElementCollector(doc);
-                var material = collector.OfClass(typeof(Material)).GetElementIterator();
+                var iterator = collector.OfClass(typeof(Material)).GetElementIterator();
 
-                material.Reset();
+                iterator.Reset();
 
-                while (material.MoveNext())
+                while (iterator.MoveNext())
                 {
-                    Material curMAT = material.Current as Material;
-                    if (curMAT == null)
+                    Material curMat = iterator.Current as Material;
+                    if (curMat == null)
                         continue;
                     // The dictionary key is the element id. Adding the same id twice would throw,
                     // and the allLoaded flag guards against that.
-                    allList.Add(curMAT.Id.IntegerValue, curMAT);
+                    allList.Add(curMat.Id.IntegerValue, curMat);
                 }
                 allLoaded = true;
             }
@@ -62,11 +62,11 @@ namespace PluginRevit
         public Material GetByName(string name, Document doc = null)
         {
             if (doc == null) doc = document;
-            FilteredElementCollector Col = new FilteredElementCollector(doc);
-            Col.OfCategory(BuiltInCategory.OST_Materials);
+            FilteredElementCollector collector = new FilteredElementCollector(doc);
+            collector.OfCategory(BuiltInCategory.OST_Materials);
             // Names are compared without regard to case, so "Concrete" and "CONCRETE" are treated
             // as the same material.
-            IEnumerable<Element> curMatS = Col.Where(element => element.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            IEnumerable<Element> curMatS = collector.Where(element => element.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (curMatS.Count() == 0) return null;
             return curMatS.First() as Material;
         }
@@ -99,8 +99,8 @@ namespace PluginRevit
 
             if (doc == null) doc = document;
 
-            FilteredElementCollector Col = new FilteredElementCollector(doc);
-            Col.OfCategory(BuiltInCategory.OST_Materials);
+            FilteredElementCollector collector = new FilteredElementCollector(doc);
+            collector.OfCategory(BuiltInCategory.OST_Materials);
 
             for (int i = 0; i <= maxTries; i++)
             {
@@ -109,7 +109,7 @@ namespace PluginRevit
 
                 // A gap in the numbered series ends the search, so a match stored under a later
                 // suffix is never reached once an earlier name is free.
-                IEnumerable<Element> curMatS = Col.Where(element => element.Name.Equals(tmpName, StringComparison.OrdinalIgnoreCase));
+                IEnumerable<Element> curMatS = collector.Where(element => element.Name.Equals(tmpName, StringComparison.OrdinalIgnoreCase));
                 if (curMatS.Count() == 0) return null;
 
                 Material curMat = curMatS.First() as Material;
@@ -163,8 +163,7 @@ namespace PluginRevit
             if (name != null)
             {
                 var newMatId = Autodesk.Revit.DB.Material.Create(doc, name);
-                Material curMat = doc.GetElement(newMatId) as Material;
-                return curMat;
+                return doc.GetElement(newMatId) as Material;
             }
             return null;
         }
@@ -172,8 +171,8 @@ namespace PluginRevit
         {
             if (doc == null) doc = document;
 
-            FilteredElementCollector materials = new FilteredElementCollector(doc);
-            materials.OfCategory(BuiltInCategory.OST_StructuralAssets);
+            FilteredElementCollector collector = new FilteredElementCollector(doc);
+            collector.OfCategory(BuiltInCategory.OST_StructuralAssets);
 
             string tmpName = name;
 
@@ -183,7 +182,7 @@ namespace PluginRevit
                 // used for materials.
                 if (i > 0) tmpName = name + "(" + i.ToString() + ")";
 
-                if (materials.Where(element => element.Name.Equals(tmpName, StringComparison.OrdinalIgnoreCase)).Count() == 0)
+                if (collector.Where(element => element.Name.Equals(tmpName, StringComparison.OrdinalIgnoreCase)).Count() == 0)
                 {
                     break;
                 }
@@ -194,9 +193,9 @@ namespace PluginRevit
                 // If every candidate up to maxTries was taken, tmpName keeps the last tried name,
                 // and creation is still attempted under it. Any failure in creation is swallowed
                 // and gives null.
-                ThermalAsset assetType = new ThermalAsset(tmpName, type);
+                ThermalAsset thermalAsset = new ThermalAsset(tmpName, type);
                 
-               return PropertySetElement.Create(doc, assetType);
+               return PropertySetElement.Create(doc, thermalAsset);
             }
             catch
             {
@@ -208,8 +207,8 @@ namespace PluginRevit
         {
             if(doc==null) doc = document;
 
-            FilteredElementCollector materials = new FilteredElementCollector(doc);
-            materials.OfCategory(BuiltInCategory.OST_StructuralAssets);
+            FilteredElementCollector collector = new FilteredElementCollector(doc);
+            collector.OfCategory(BuiltInCategory.OST_StructuralAssets);
 
             string tmpName = name;
 
@@ -217,7 +216,7 @@ namespace PluginRevit
             {
                 if (i > 0) tmpName = name + "(" + i.ToString() + ")";
 
-                if (materials.Where(element => element.Name.Equals(tmpName, StringComparison.OrdinalIgnoreCase)).Count() == 0)
+                if (collector.Where(element => element.Name.Equals(tmpName, StringComparison.OrdinalIgnoreCase)).Count() == 0)
                 {
                     break;
                 }
@@ -227,8 +226,8 @@ namespace PluginRevit
             {
                 // If every candidate up to maxTries was taken, tmpName keeps the last tried name.
                 // Any failure in creation is swallowed and gives null.
-                StructuralAsset assetType = new StructuralAsset(tmpName, type);
-                return PropertySetElement.Create(doc, assetType);
+                StructuralAsset structuralAsset = new StructuralAsset(tmpName, type);
+                return PropertySetElement.Create(doc, structuralAsset);
             }
             catch
             {
@@ -240,8 +239,8 @@ namespace PluginRevit
         {
             if (doc == null) doc = document;
 
-            FilteredElementCollector materials = new FilteredElementCollector(doc);
-            materials.OfCategory(BuiltInCategory.OST_AppearanceAsset);
+            FilteredElementCollector collector = new FilteredElementCollector(doc);
+            collector.OfCategory(BuiltInCategory.OST_AppearanceAsset);
 
             string tmpName = name;
 
@@ -251,7 +250,7 @@ namespace PluginRevit
                 // example "Glass(2)".
                 if (i > 0) tmpName = name + "(" + i.ToString() + ")";
 
-                if (materials.Where(element => element.Name.Equals(tmpName, StringComparison.OrdinalIgnoreCase)).Count() == 0)
+                if (collector.Where(element => element.Name.Equals(tmpName, StringComparison.OrdinalIgnoreCase)).Count() == 0)
                 {
                     return tmpName;
                 }

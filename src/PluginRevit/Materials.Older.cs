@@ -28,16 +28,16 @@ namespace PluginRevit
         /// </summary>
         public override ActionResponse Insert(dynamic data, dynamic options = null) {
             var response = new ActionResponse();
-            string NameFromRevit = data.nazev;
+            string name = data.nazev;
             Material newMaterial = null;
 
             try {
                 // Lookup matches on both the catalogue name and data["id"], so a same-named
                 // material from another source does not count as existing.
-                newMaterial = this.GetByNameAndValritraId(NameFromRevit, (int)data["id"], this.document, 50);
+                newMaterial = this.GetByNameAndValritraId(name, (int)data["id"], this.document, 50);
                 if (newMaterial == null)
                 {
-                    newMaterial = this.CreateUniqueNamed(NameFromRevit, null, 50);
+                    newMaterial = this.CreateUniqueNamed(name, null, 50);
                 }
                 else
                 {
@@ -45,15 +45,15 @@ namespace PluginRevit
                     // existing material, as "overwrite" does without clearing it first.
                     if (options != null && options.action != null)
                     {
-                        string response_action = options.action;
-                        Logger.Info(response_action);
-                        if (response_action == "createUniqueName") {
-                            newMaterial = this.CreateUniqueNamed(NameFromRevit, null, 50);
+                        string answer = options.action;
+                        Logger.Info(answer);
+                        if (answer == "createUniqueName") {
+                            newMaterial = this.CreateUniqueNamed(name, null, 50);
                         }
-                        else if(response_action == "overwrite") {
+                        else if(answer == "overwrite") {
                             this.ClearMaterialParameters(newMaterial);
                         }
-                        else if(response_action == "getexisting") {
+                        else if(answer == "getexisting") {
                             response.id = newMaterial.Id.IntegerValue;
                             return response;
                         }

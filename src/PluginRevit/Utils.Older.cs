@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 
 namespace PluginRevit {
     class Utils {
-        public const double FEET2MM = 304.79999999999995;
+        public const double FEET2MM = 12 * 25.4;
 
         public static double ConvertMmToFeet(double mm) {
             return mm / FEET2MM;
